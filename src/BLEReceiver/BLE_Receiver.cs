@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Collections.Generic;
-using Ble.Common;
 
 using Ble.Win10;
 using Ble.Interface;
@@ -900,7 +899,7 @@ namespace BLEReceiver
                     }
                     else
                     {
-                        Log.Information("Device " + adInfo.Name + ":" + adInfo.FormattedAddress + " is not the expected address " + Ble.Win10.AdvertisedInfo.FormatAddress(_expectedDevices[dev.DeviceType])+ ". Dismissing");
+                        Log.Information("Device " + adInfo.Name + ":" + adInfo.FormattedAddress + " is not the expected address " + AdvertisedInfo.FormatAddress(_expectedDevices[dev.DeviceType])+ ". Dismissing");
                     }
                     // Releases the per-type lock after a connection attempt or an address
                     // mismatch, so the next advertisement of this type can be tried.

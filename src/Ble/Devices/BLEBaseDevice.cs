@@ -3,13 +3,12 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Runtime.InteropServices.WindowsRuntime;
 
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
 
-using Ble.Common;
+using BasicDeviceInfo = Ble.Common.BasicDeviceInfo;
 using Ble.Devices.Services;
 using Ble.Win10;
 

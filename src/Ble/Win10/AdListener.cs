@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Storage.Streams;
-using static Ble.Win10.BLEReceiver;
+using BLEReceiver;
 
 namespace Ble.Win10
 {

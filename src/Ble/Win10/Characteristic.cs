@@ -26,6 +26,11 @@ namespace Ble.Win10
       _gattCharacteristic.ValueChanged += GattCharacteristic_ValueChanged;
     }
 
+    public void Dispose()
+    {
+      _gattCharacteristic.ValueChanged -= GattCharacteristic_ValueChanged;
+    }
+
     protected void GotData(byte[] data)
     {
       OnGotData?.Invoke(data);

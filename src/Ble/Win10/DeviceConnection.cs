@@ -96,7 +96,7 @@ namespace Ble.Win10
                 svcResult = await _device.GetGattServicesAsync();
 
                 if (svcResult.Status != GattCommunicationStatus.Success)
-                    Ble.Common.BLEReceiver.Log.Warning("Failed to connect: " + svcResult.Status.ToString());
+                    BLEReceiver.Log.Warning("Failed to connect: " + svcResult.Status.ToString());
 
                 svc = svcResult.Services.FirstOrDefault(i => i.Uuid == svc_uuid);
             }
@@ -129,7 +129,7 @@ namespace Ble.Win10
                     svcResult = await _device.GetGattServicesAsync();
 
                     if (svcResult.Status != GattCommunicationStatus.Success)
-                        Ble.Common.BLEReceiver.Log.Warning("Failed to connect: " + svcResult.Status.ToString());
+                        BLEReceiver.Log.Warning("Failed to connect: " + svcResult.Status.ToString());
 
                     svc = svcResult.Services.FirstOrDefault(i => i.Uuid == serviceUuid);
                 }
@@ -142,7 +142,7 @@ namespace Ble.Win10
                     // list.
                     if (charResult.Status != GattCommunicationStatus.Success || !charResult.Characteristics.Any())
                     {
-                        Common.BLEReceiver.Log.Error(String.Format("Could not get characteristics for service {0}, {1}", serviceUuid, charResult.Status));
+                        BLEReceiver.Log.Error(String.Format("Could not get characteristics for service {0}, {1}", serviceUuid, charResult.Status));
                         return null;
                     }
 
@@ -158,7 +158,7 @@ namespace Ble.Win10
             }
             catch (Exception e)
             {
-                Common.BLEReceiver.Log.Error(String.Format("Error getting characteristics for service {0} {1}", serviceUuid, e.Message));
+                BLEReceiver.Log.Error(String.Format("Error getting characteristics for service {0} {1}", serviceUuid, e.Message));
             }
             // Reached when the service is not found or an exception was logged.
             return null;
@@ -174,7 +174,7 @@ namespace Ble.Win10
         }
         void Custom_PairingRequested(DeviceInformationCustomPairing sender, DevicePairingRequestedEventArgs args)
         {
-            Ble.Common.BLEReceiver.Log.Debug(String.Format("Pairing Request: kind={0} pin={1} devPairing={2}", args.PairingKind, args.Pin, args.DeviceInformation.Pairing));
+            BLEReceiver.Log.Debug(String.Format("Pairing Request: kind={0} pin={1} devPairing={2}", args.PairingKind, args.Pin, args.DeviceInformation.Pairing));
             // Accepts every request without checking the pairing kind or the PIN.
             args.Accept();
         }

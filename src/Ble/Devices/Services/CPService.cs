@@ -139,7 +139,7 @@ namespace Ble.Devices.Services
             {
                 Power = 0;
                 FireMeasurementChangedEvent(typeof(IPowerService));
-                BLEReceiver.Log.Verbose($"CPS power reset {this.Power} Timeout({this.NO_MESSAGE_RECEIVED_TIMEOUT})");
+                BLEReceiver.Log.Verbose($"CPS power reset {this.Power} Timeout({NO_MESSAGE_RECEIVED_TIMEOUT})");
 
                 // units that stop sending messages are disconnected so they release their resources
                 // and can be re-connected afterwards
@@ -198,7 +198,7 @@ namespace Ble.Devices.Services
                     // Speed reports through the power interface, since this class has no separate
                     // speed interface.
                     FireMeasurementChangedEvent(typeof(IPowerService));
-                    BLEReceiver.Log.Verbose($"CPS speed reset {this.Speed} Timeout({this.NO_MESSAGE_RECEIVED_TIMEOUT})");
+                    BLEReceiver.Log.Verbose($"CPS speed reset {this.Speed} Timeout({NO_MESSAGE_RECEIVED_TIMEOUT})");
                 };
                 _zeroSpeedTimer.AutoReset = false;
             }
@@ -217,7 +217,7 @@ namespace Ble.Devices.Services
                 {
                     Cadence = 0;
                     FireMeasurementChangedEvent(typeof(ICadenceService));
-                    BLEReceiver.Log.Verbose($"CPS cadence reset {this.Cadence} Timeout({this.NO_MESSAGE_RECEIVED_TIMEOUT})");
+                    BLEReceiver.Log.Verbose($"CPS cadence reset {this.Cadence} Timeout({NO_MESSAGE_RECEIVED_TIMEOUT})");
                 };
                 _zeroCadenceTimer.AutoReset = false;
             }

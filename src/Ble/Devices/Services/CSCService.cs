@@ -135,7 +135,7 @@ namespace Ble.Devices.Services
                 {
                     Speed = 0;
                     FireMeasurementChangedEvent(typeof(IPowerService));
-                    BLEReceiver.Log.Verbose($"CSCS speed reset {this.Speed} Timeout({this.NO_MESSAGE_RECEIVED_TIMEOUT})");
+                    BLEReceiver.Log.Verbose($"CSCS speed reset {this.Speed} Timeout({NO_MESSAGE_RECEIVED_TIMEOUT})");
                 };
                 _zeroSpeedTimer.AutoReset = false;
             }
@@ -154,7 +154,7 @@ namespace Ble.Devices.Services
                 {
                     Cadence = 0;
                     FireMeasurementChangedEvent(typeof(ICadenceService));
-                    BLEReceiver.Log.Verbose($"CSCS cadence reset {this.Cadence} Timeout({this.NO_MESSAGE_RECEIVED_TIMEOUT})");
+                    BLEReceiver.Log.Verbose($"CSCS cadence reset {this.Cadence} Timeout({NO_MESSAGE_RECEIVED_TIMEOUT})");
                 };
                 _zeroCadenceTimer.AutoReset = false;
             }

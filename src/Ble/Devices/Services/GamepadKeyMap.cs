@@ -25,7 +25,7 @@ namespace Ble.Devices.Services {
         /// Ids must be unique, and a duplicate throws. The map subscribes to the new key's events
         /// here, so keys made elsewhere never reach the map's events.
         /// </summary>
-        public void AddKey(byte id, string name, bool analog) {
+        public void AddKey(byte id, string name, bool analog = false) {
             if (PadKeys.ContainsKey(id)) {
                 throw new Exception("The Key id added to the GamePadKeyMap already exists");
             }

@@ -5,7 +5,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Google.Protobuf;
 using BLEReceiver.Ble.Devices.Services.Protobuf.Zwift;
-using static BLEReceiver.Ble.Devices.Services.GamePadKeyMap;
+using Ble.Devices.Services;
+using static Ble.Devices.Services.GamePadKeyMap;
 
 namespace BLEReceiver.Ble.Devices.Services
 {

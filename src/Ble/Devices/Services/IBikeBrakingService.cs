@@ -1,0 +1,8 @@
+namespace Ble.Devices.Services
+{
+    internal interface IBikeBrakingService
+    {
+        byte BrakingForce { get; }
+        bool IsBrakingValid { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Ble.Devices.Services
+{
+    internal interface IHeartRateService
+    {
+        ushort HeartRate { get; }
+        ushort Energy { get; }
+        ushort RRInterval { get; }
+        bool IsHeartRateValid { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ble.Devices.Services
+{
+    internal interface IKeyPadService
+    {
+        GamePadKeyMap KeyMap { get; }
+    }
+}
