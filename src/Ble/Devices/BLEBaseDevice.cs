@@ -127,6 +127,15 @@ namespace Ble.Devices
 
         public async override Task Disconnect()
         {
+            // Every caller may reach this (Close, no-data timers, write failures); only the first
+            // disposes the services and closes the link.
+            if (Disconnecting)
+                return;
+            Disconnecting = true;
+            foreach (var service in ServiceList.Values)
+            {
+                service.Dispose();
+            }
             await base.Disconnect();
         }
 

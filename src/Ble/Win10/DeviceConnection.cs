@@ -43,8 +43,17 @@ namespace Ble.Win10
             return false;
         }
 
+        /// <summary>
+        /// Releases the Windows device, which closes the link, and raises OnDisconnected.
+        /// </summary>
         public async virtual Task Disconnect()
-        {            
+        {
+            if (_device != null)
+            {
+                _device.ConnectionStatusChanged -= _device_ConnectionStatusChanged;
+                _device.Dispose();
+                this.FireOnDisconnected(this.BasicDeviceInfo);
+            }
         }
 
         public override bool IsConnected

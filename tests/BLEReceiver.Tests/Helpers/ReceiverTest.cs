@@ -97,5 +97,20 @@ namespace BLEReceiver.Tests
         }
 
         protected static string Hex(byte[] data) => BitConverter.ToString(data);
+
+        /// <summary>
+        /// Little-endian fields as a sensor sends them: a byte, ushort, short or uint each.
+        /// </summary>
+        protected static byte[] Packet(params object[] fields)
+        {
+            return fields.SelectMany(f => f switch
+            {
+                byte b => new[] { b },
+                ushort u => BitConverter.GetBytes(u),
+                short s => BitConverter.GetBytes(s),
+                uint u => BitConverter.GetBytes(u),
+                _ => throw new ArgumentException($"{f.GetType()} is not a field type")
+            }).ToArray();
+        }
     }
 }

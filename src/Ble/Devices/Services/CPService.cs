@@ -282,7 +282,7 @@ namespace Ble.Devices.Services
                 {
                     // timestamp unit is 1/1024s
                     ushort diff;
-                    // For example last 65000 and now 500 gives 500 + 535 = 1035 ticks, about 1.01
+                    // For example last 65000 and now 500 gives 500 + 536 = 1036 ticks, about 1.01
                     // s.
                     if (timeStamp > _lastWheelTime)
                     {
@@ -291,7 +291,7 @@ namespace Ble.Devices.Services
                     else
                     {
                         // overflow
-                        diff = (ushort)(timeStamp + (UInt16.MaxValue - _lastWheelTime));
+                        diff = (ushort)(timeStamp + (UInt16.MaxValue + 1 - _lastWheelTime));
                     }
 
                     // speed from revolution diff over time diff, with approximation for wheel circumference
@@ -336,7 +336,7 @@ namespace Ble.Devices.Services
                     else
                     {
                         // overflow
-                        diff = (ushort)(timeStamp + (UInt16.MaxValue - _lastCrankTime));
+                        diff = (ushort)(timeStamp + (UInt16.MaxValue + 1 - _lastCrankTime));
                     }
 
                     // number of revolutions over time diff

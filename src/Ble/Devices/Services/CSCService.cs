@@ -196,7 +196,7 @@ namespace Ble.Devices.Services
                     else
                     {
                         // overflow
-                        diff = (ushort)(timeStamp + (UInt16.MaxValue - _lastWheelTime));
+                        diff = (ushort)(timeStamp + (UInt16.MaxValue + 1 - _lastWheelTime));
                     }
 
                     // speed from revolution diff over time diff, with approximation for wheel circumference
@@ -240,7 +240,7 @@ namespace Ble.Devices.Services
                     else
                     {
                         // overflow
-                        diff = (ushort)(timeStamp + (UInt16.MaxValue - _lastCrankTime));
+                        diff = (ushort)(timeStamp + (UInt16.MaxValue + 1 - _lastCrankTime));
                     }
 
                     // number of revolutions over time diff

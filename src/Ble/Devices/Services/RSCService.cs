@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Timers;
 
 namespace Ble.Devices.Services {
-    class RSCService : BLEBaseService, IRunningService {
+    class RSCService : BLEBaseService, IRunningService, ICadenceService {
 
         private const string RUNNING_SPEED_CADENCE_MEASUREMENT_CHAR_UUID = "00002A53-0000-1000-8000-00805F9B34FB";
         private const string RUNNING_SPEED_CADENCE_FEATURE_CHAR_UUID = "00002A54-0000-1000-8000-00805F9B34FB";
@@ -49,6 +49,9 @@ namespace Ble.Devices.Services {
         public Boolean IsCadenceValid { get { return (Cadence != INVALID_CADENCE); } }
 
         public Boolean IsStrideLengthValid { get { return (StrideLengthMeters != INVALID_STRIDE_LENGHT); } }
+
+        // A running sensor always sends cadence.
+        public Boolean IsCadenceSupported { get { return true; } }
 
         private RSCSFeatures SupportedFeatures;
 

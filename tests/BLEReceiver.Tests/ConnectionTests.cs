@@ -1,0 +1,93 @@
+using System.Linq;
+using System.Threading.Tasks;
+using BleStandIn;
+using Xunit;
+
+namespace BLEReceiver.Tests
+{
+    public class ConnectionTests : ReceiverTest
+    {
+        [Fact]
+        public async Task FilteredPowerMeterGivesWayToTheTrainer()
+        {
+            var meter = Sensors.PowerMeter(0xC10000000001, out var power);
+            var bike = Sensors.FitnessMachine(0xC10000000002, false, out var bikeData, out _);
+            BLE_Receiver.AddDevice(0x0B, 0);
+            BLE_Receiver.AddDevice(0x11, 0);
+
+            await ConnectAsync(meter, bike);
+            Assert.Equal((byte)0x0B, BLE_Receiver.PowerDeviceInfo.DeviceType);
+            Assert.True(BLE_Receiver.FilterDevice(0, 0x0B));
+            power.Notify(Packet((ushort)0x0000, (short)300));
+            bikeData.Notify(Packet((ushort)0x0041, (short)210));
+
+            Assert.Equal((byte)0x11, BLE_Receiver.PowerDeviceInfo.DeviceType);
+            Assert.Equal(new short[] { 210 }, Powers.ToArray());
+            Assert.Equal((byte)0x11, PowerSources.Single().DeviceType);
+            Assert.False(BLE_Receiver.FilterDevice(9, 0x0B));
+        }
+
+        /// <summary>
+        /// A strap outranks a trainer for heart rate, and a device type the preference table
+        /// does not score for an interface (a footpod for cadence) is never its source.
+        /// </summary>
+        [Fact]
+        public async Task PreferenceScoresPickTheSource()
+        {
+            var strap = Sensors.HeartRateStrap(0xC20000000001, out _);
+            var pod = Sensors.Footpod(0xC20000000002, out _);
+            var bike = Sensors.FitnessMachine(0xC20000000003, false, out _, out _);
+            BLE_Receiver.AddDevice(0x78, 0);
+            BLE_Receiver.AddDevice(0x7C, 0);
+            BLE_Receiver.AddDevice(0x11, 0);
+
+            await ConnectAsync(bike, strap, pod);
+
+            Assert.Equal((byte)0x78, BLE_Receiver.HeartRateDeviceInfo.DeviceType);
+            Assert.Equal((byte)0x7C, BLE_Receiver.RunningDeviceInfo.DeviceType);
+            Assert.Equal((byte)0x11, BLE_Receiver.CadenceDeviceInfo.DeviceType);
+            Assert.True(BLE_Receiver.FilterDevice(3, 0x78));
+            Assert.Equal((byte)0x11, BLE_Receiver.HeartRateDeviceInfo.DeviceType);
+        }
+
+        [Fact]
+        public async Task SportFollowsConnectionsAndDrops()
+        {
+            var strap = Sensors.HeartRateStrap(0xC30000000001, out _);
+            var pod = Sensors.Footpod(0xC30000000002, out _);
+            var meter = Sensors.PowerMeter(0xC30000000003, out _);
+            BLE_Receiver.AddDevice(0x78, 0);
+            BLE_Receiver.AddDevice(0x7C, 0);
+            BLE_Receiver.AddDevice(0x0B, 0);
+
+            await ConnectAsync(strap);
+            await ConnectAsync(pod);
+            await ConnectAsync(meter);
+            meter.Disconnect();
+
+            Assert.Equal(0xC30000000003UL, Disconnected.Single());
+            Assert.Equal(new[] { BLE_Receiver.SportType.Running, BLE_Receiver.SportType.Cycling, BLE_Receiver.SportType.Running }, Sports.ToArray());
+            Assert.False(BLE_Receiver.PowerDeviceInfo.Present);
+        }
+
+        [Fact]
+        public async Task CloseDisconnectsEveryDevice()
+        {
+            var strap = Sensors.HeartRateStrap(0xC40000000001, out _);
+            var bike = Sensors.FitnessMachine(0xC40000000002, false, out _, out _);
+            BLE_Receiver.AddDevice(0x78, 0);
+            BLE_Receiver.AddDevice(0x11, 0);
+            await ConnectAsync(strap, bike);
+
+            // Expect other addresses, so the devices are not connected again once they advertise.
+            BLE_Receiver.AddDevice(0x78, 1);
+            BLE_Receiver.AddDevice(0x11, 1);
+            BLE_Receiver.Close();
+
+            WaitUntil(() => Disconnected.Count == 2, "both disconnect");
+            Assert.False(strap.Connected || bike.Connected);
+            Assert.False(BLE_Receiver.HeartRateDeviceInfo.Present);
+            Assert.False(await BLE_Receiver.Update());
+        }
+    }
+}
