@@ -61,6 +61,19 @@ namespace BLEReceiver.Tests
             return pod;
         }
 
+        public static readonly Guid ZwiftService = new Guid("00000001-19ca-4651-86e5-fa29dcdd09d1");
+
+        /// <summary>
+        /// A Zwift controller advertising a Zwift service with its model in the manufacturer data.
+        /// </summary>
+        public static Peripheral ZwiftController(ulong address, string name, Guid service, byte model, bool encrypted, out ZwiftPeer peer)
+        {
+            var controller = new Peripheral(address, name, service);
+            controller.ManufacturerData[0x094A] = new[] { model };
+            peer = new ZwiftPeer(controller.AddService(service), encrypted);
+            return controller;
+        }
+
         /// <summary>
         /// An FTMS trainer (bike data 2AD2) or treadmill (2ACD). Cadence and power are supported,
         /// and power, resistance, inclination and simulation targets. The control point answers
