@@ -34,31 +34,31 @@ namespace BLEReceiver.Tests
             return strap;
         }
 
+        /// <summary>
+        /// A sensor with one service: a measurement that notifies and a feature value to read.
+        /// </summary>
+        private static Peripheral Sensor(ulong address, string name, ushort service, ushort measurementUuid, ushort featureUuid, byte[] feature, out PeripheralCharacteristic measurement)
+        {
+            var sensor = new Peripheral(address, name, Uuid(service));
+            var gatt = sensor.AddService(Uuid(service));
+            measurement = gatt.AddCharacteristic(Uuid(measurementUuid), Notify);
+            gatt.AddCharacteristic(Uuid(featureUuid), Read, feature);
+            return sensor;
+        }
+
         public static Peripheral PowerMeter(ulong address, out PeripheralCharacteristic measurement)
         {
-            var meter = new Peripheral(address, "Power Meter", Uuid(0x1818));
-            var cps = meter.AddService(Uuid(0x1818));
-            measurement = cps.AddCharacteristic(Uuid(0x2A63), Notify);
-            cps.AddCharacteristic(Uuid(0x2A65), Read, new byte[] { 0x0C, 0x00, 0x00, 0x00 });
-            return meter;
+            return Sensor(address, "Power Meter", 0x1818, 0x2A63, 0x2A65, new byte[] { 0x0C, 0x00, 0x00, 0x00 }, out measurement);
         }
 
         public static Peripheral SpeedCadenceSensor(ulong address, out PeripheralCharacteristic measurement)
         {
-            var sensor = new Peripheral(address, "Speed Cadence", Uuid(0x1816));
-            var cscs = sensor.AddService(Uuid(0x1816));
-            measurement = cscs.AddCharacteristic(Uuid(0x2A5B), Notify);
-            cscs.AddCharacteristic(Uuid(0x2A5C), Read, new byte[] { 0x03, 0x00 });
-            return sensor;
+            return Sensor(address, "Speed Cadence", 0x1816, 0x2A5B, 0x2A5C, new byte[] { 0x03, 0x00 }, out measurement);
         }
 
         public static Peripheral Footpod(ulong address, out PeripheralCharacteristic measurement)
         {
-            var pod = new Peripheral(address, "Footpod", Uuid(0x1814));
-            var rscs = pod.AddService(Uuid(0x1814));
-            measurement = rscs.AddCharacteristic(Uuid(0x2A53), Notify);
-            rscs.AddCharacteristic(Uuid(0x2A54), Read, new byte[] { 0x01, 0x00 });
-            return pod;
+            return Sensor(address, "Footpod", 0x1814, 0x2A53, 0x2A54, new byte[] { 0x01, 0x00 }, out measurement);
         }
 
         public static readonly Guid ZwiftService = new Guid("00000001-19ca-4651-86e5-fa29dcdd09d1");
