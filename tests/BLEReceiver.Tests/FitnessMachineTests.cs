@@ -86,7 +86,7 @@ namespace BLEReceiver.Tests
             Assert.Equal(new[] { 5.0f }, Speeds.ToArray());
             Assert.Equal(BLE_Receiver.SportType.Running, Sports.Last());
             await BLE_Receiver.SetSimulationParameters(2.5f, 0.004f, 0.6f, 2.5f, 1.0f);
-            Assert.Equal("03-FA-00", Hex(controlPoint.Writes.Last()));
+            Assert.Equal("03-19-00", Hex(controlPoint.Writes.Last()));
         }
     }
 }

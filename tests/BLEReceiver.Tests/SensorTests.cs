@@ -38,7 +38,7 @@ namespace BLEReceiver.Tests
 
             Assert.All(Powers, power => Assert.Equal(250, power));
             Assert.NotEmpty(Powers);
-            Assert.Equal(4.2f, Speeds.Single(), 3);
+            Assert.Equal(8.4f, Speeds.Single(), 3);
             Assert.Equal(new byte[] { 60 }, Cadences.ToArray());
             Assert.Equal(BLE_Receiver.SportType.Cycling, Sports.Last());
         }
@@ -57,8 +57,31 @@ namespace BLEReceiver.Tests
             measurement.Notify(Packet((ushort)0x0035, (short)180, (byte)50, (ushort)7, 1000u, (ushort)65000, (ushort)100, (ushort)65000));
             measurement.Notify(Packet((ushort)0x0035, (short)180, (byte)50, (ushort)7, 1002u, (ushort)500, (ushort)101, (ushort)500));
 
-            Assert.Equal(2 * 2.1f / (1036 / 1024f), Speeds.Single(), 3);
+            Assert.Equal(2 * 2.1f / (1036 / 2048f), Speeds.Single(), 3);
             Assert.Equal(new byte[] { 59 }, Cadences.ToArray());
+        }
+
+        /// <summary>
+        /// A 16-bit crank count that wraps from 65535 to 1 is two revolutions, for a power meter
+        /// and for a speed/cadence sensor alike.
+        /// </summary>
+        [Fact]
+        public async Task CadenceCountsACrankCountThatWraps()
+        {
+            var meter = Sensors.PowerMeter(0xA20000000004, out var power);
+            var sensor = Sensors.SpeedCadenceSensor(0xA30000000002, out var speedCadence);
+            BLE_Receiver.AddDevice(0x0B, 0);
+            BLE_Receiver.AddDevice(0x7A, 0);
+
+            await ConnectAsync(meter);
+            power.Notify(Packet((ushort)0x0020, (short)200, (ushort)65535, (ushort)3000));
+            power.Notify(Packet((ushort)0x0020, (short)200, (ushort)1, (ushort)4741));
+            Assert.Equal(new byte[] { 70 }, Cadences.ToArray());
+
+            await ConnectAsync(sensor);
+            speedCadence.Notify(Packet((byte)0x02, (ushort)65535, (ushort)3000));
+            speedCadence.Notify(Packet((byte)0x02, (ushort)1, (ushort)4741));
+            Assert.Equal(new byte[] { 70, 70 }, Cadences.ToArray());
         }
 
         [Fact]

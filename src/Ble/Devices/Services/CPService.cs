@@ -280,9 +280,9 @@ namespace Ble.Devices.Services
                 // skips a counter that wrapped or reset.
                 if (_lastWheelRevs != 0 && _lastWheelTime != 0 && _lastWheelRevs < wheelRevolutions && _lastWheelTime != timeStamp)
                 {
-                    // timestamp unit is 1/1024s
+                    // timestamp unit is 1/2048s
                     ushort diff;
-                    // For example last 65000 and now 500 gives 500 + 536 = 1036 ticks, about 1.01
+                    // For example last 65000 and now 500 gives 500 + 536 = 1036 ticks, about 0.51
                     // s.
                     if (timeStamp > _lastWheelTime)
                     {
@@ -295,7 +295,7 @@ namespace Ble.Devices.Services
                     }
 
                     // speed from revolution diff over time diff, with approximation for wheel circumference
-                    Speed = ((float)(wheelRevolutions - _lastWheelRevs) * WheelSizeMeters) / ((float)diff / 1024);
+                    Speed = ((float)(wheelRevolutions - _lastWheelRevs) * WheelSizeMeters) / ((float)diff / 2048);
                     BLEReceiver.Log.Verbose($"CPS Measurement speed {Speed}");
 
                     // since we get the data, reset the timers
@@ -323,8 +323,8 @@ namespace Ble.Devices.Services
                 timeStamp = ConvertDataToUshort(data, fieldPos);
                 fieldPos += 2;
 
-                // Unlike wheel data there is no check that the count grew, so a wrapped 16-bit
-                // crank count goes into the subtraction below.
+                // Unlike wheel data there is no check that the count grew: the difference below is
+                // taken as 16 bits, so a crank count that wraps from 65535 to 0 still counts right.
                 if (_lastCrankRevs != 0 && _lastCrankTime != 0 && _lastCrankTime != timeStamp)
                 {
                     // timestamp unit is 1/1024s
@@ -340,7 +340,7 @@ namespace Ble.Devices.Services
                     }
 
                     // number of revolutions over time diff
-                    Cadence = (byte)(((crankRevolutions - _lastCrankRevs) * 60) / ((float)diff / 1024));
+                    Cadence = (byte)(((ushort)(crankRevolutions - _lastCrankRevs) * 60) / ((float)diff / 1024));
                     BLEReceiver.Log.Verbose($"CPS Measurement cadence {Cadence}");
 
 

@@ -222,8 +222,8 @@ namespace Ble.Devices.Services
                 uint crankRevolutions = 0;
                 ushort timeStamp = 0;
 
-                // The crank count is 16-bit on the wire; a wrap gives a huge uint difference,
-                // which the byte cast below reduces to its low bits.
+                // The crank count is 16-bit on the wire, so the difference below is taken as 16
+                // bits and a count that wraps from 65535 to 0 still counts right.
                 crankRevolutions = ConvertDataToUshort(data, fieldPos);
                 fieldPos += 2;
                 timeStamp = ConvertDataToUshort(data, fieldPos);
@@ -244,7 +244,7 @@ namespace Ble.Devices.Services
                     }
 
                     // number of revolutions over time diff
-                    Cadence = (byte)((float)((crankRevolutions - _lastCrankRevs) * 60) / ((float)diff / 1024));
+                    Cadence = (byte)((float)((ushort)(crankRevolutions - _lastCrankRevs) * 60) / ((float)diff / 1024));
                     BLEReceiver.Log.Verbose($"CSCS Measurement cadence {Cadence}");
 
                     // Also we can use Cadence to calculate speed when there is no speed reported

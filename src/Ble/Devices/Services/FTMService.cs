@@ -692,16 +692,16 @@ namespace Ble.Devices.Services
             // include it. Otherwise the call does nothing and LastCommandTime is left unchanged.
             if (SupportedTargetSettingFeatures.HasFlag(TargetSettingsFeatures.InclinationTargetSupported))
             {
-                // Inclination is sent in units of 0.01 % as a SINT16. For example, -2.5 % becomes
-                // -250.
-                short gradient = (short)(gradientPercentage * 100);
+                // Inclination is sent in units of 0.1 % as a SINT16. For example, -2.5 % becomes
+                // -25.
+                short gradient = (short)(gradientPercentage * 10);
                 List<byte> command = new List<byte>();
                 command.Add((byte)Operations.SetTargetInclination);
                 command.AddRange(ConvertShortToData(gradient));
                 byte[] commandArray = command.ToArray();
                 try
                 {
-                    BLEReceiver.Log.Verbose($"FTMS Sending target inclination command {gradient / 100f}%");
+                    BLEReceiver.Log.Verbose($"FTMS Sending target inclination command {gradient / 10f}%");
                     await SendCommand(commandArray);
                 }
                 catch (Exception h)
