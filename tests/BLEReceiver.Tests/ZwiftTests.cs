@@ -39,7 +39,7 @@ namespace BLEReceiver.Tests
 
             Assert.Contains((short)180, Powers);
             Assert.Contains((byte)85, Cadences);
-            Assert.Contains(30.5f, Speeds);
+            Assert.Equal(30.5f / 3.6f, Speeds.Single(), 3);
             Assert.Equal((ushort)142, HeartRates.Single().HeartRate);
 
             int ftmsWrites = ftmsControlPoint.Writes.Count;
@@ -98,23 +98,24 @@ namespace BLEReceiver.Tests
             Assert.Equal(0x12, writes[2][0]);
             Assert.Equal(0x48u, PlayCommand.Parser.ParseFrom(writes[2], 1, writes[2].Length - 1).CommandContents.CommandParameters.HapticPattern);
 
-            peer.Send(Message(0x23, new RideKeyPadStatus { ButtonMap = ~(1u << 4) }));
-            peer.Send(Message(0x23, new RideKeyPadStatus { ButtonMap = uint.MaxValue }));
-            Assert.Equal(("ZR_A", false), KeyPresses.Single());
-            Assert.Equal("ZR_A", KeyReleases.Single());
-
-            foreach (var value in new[] { -50, -100 })
+            foreach (var button in new[] { RideButtonMask.ABtn, RideButtonMask.ShftUpLBtn })
             {
-                var steer = new RideKeyPadStatus { ButtonMap = uint.MaxValue };
-                steer.AnalogButton.Add(new RideAnalogKeyPress { Location = RideAnalogLocation.Left, AnalogValue = value });
-                peer.Send(Message(0x23, steer));
+                peer.Send(Message(0x23, new RideKeyPadStatus { ButtonMap = ~(uint)button }));
+                peer.Send(Message(0x23, new RideKeyPadStatus { ButtonMap = uint.MaxValue }));
             }
-            var brake = new RideKeyPadStatus { ButtonMap = uint.MaxValue };
-            brake.AnalogButton.Add(new RideAnalogKeyPress { Location = RideAnalogLocation.Down, AnalogValue = 80 });
-            peer.Send(Message(0x23, brake));
+            Assert.Equal(new[] { ("ZR_A", false), ("ZR_Left_Shift_Up", false) }, KeyPresses.ToArray());
+            Assert.Equal(new[] { "ZR_A", "ZR_Left_Shift_Up" }, KeyReleases.ToArray());
 
-            Assert.Equal(new[] { (-17.5f, -50), (-35f, -100) }, Steers.ToArray());
-            Assert.Equal(new byte[] { 80 }, Brakes.ToArray());
+            // The first reading from each side follows a message from the other side.
+            foreach (var (location, value) in new[] { (RideAnalogLocation.Right, 60), (RideAnalogLocation.Down, 40), (RideAnalogLocation.Left, -50), (RideAnalogLocation.Left, -100) })
+            {
+                var analog = new RideKeyPadStatus { ButtonMap = uint.MaxValue };
+                analog.AnalogButton.Add(new RideAnalogKeyPress { Location = location, AnalogValue = value });
+                peer.Send(Message(0x23, analog));
+            }
+
+            Assert.Equal(new[] { (21f, 60), (-17.5f, -50), (-35f, -100) }, Steers.Select(s => ((float)Math.Round(s.Angle, 3), s.Raw)));
+            Assert.Equal(new byte[] { 40 }, Brakes.ToArray());
 
             await BLE_Receiver.SetHapticFeedback(0x1E);
             var play = new PlayCommand { CommandContents = new PlayCommandContents { CommandParameters = new PlayCommandParameters { HapticPattern = 0x1E, Param1 = 2, Param2 = 0 } } };

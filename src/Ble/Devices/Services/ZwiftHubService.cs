@@ -99,8 +99,8 @@ namespace Ble.Devices.Services
                 Power = (short)riderData.Power;
                 Cadence = (byte)riderData.Cadence;
                 HeartRate = (ushort)riderData.HR;
-                // Speed arrives in hundredths, so 2550 becomes 25.5.
-                Speed = (float)riderData.SpeedX100 / 100f;
+                // Speed arrives in hundredths of km/h and is kept in m/s, so 3420 becomes 9.5.
+                Speed = (float)riderData.SpeedX100 / 100f / 3.6f;
                 FireMeasurementChangedEvent(typeof(IPowerService));
                 FireMeasurementChangedEvent(typeof(ICadenceService));
                 FireMeasurementChangedEvent(typeof(IHeartRateService));

@@ -95,17 +95,17 @@ namespace BLEReceiver.Ble.Devices.Services
                 AddKey(0x04, "ZR_A");
                 AddKey(0x05, "ZR_B");
                 AddKey(0x06, "ZR_Y");
-                AddKey(0x07, "ZR_Z");
+                AddKey(0x08, "ZR_Z");
 
-                AddKey(0x08, "ZR_Left_Shift_Up");
-                AddKey(0x09, "ZR_Left_Shift_Down");
-                AddKey(0x0A, "ZR_Left_PowerUp");
-                AddKey(0x0B, "ZR_Left_On");
+                AddKey(0x09, "ZR_Left_Shift_Up");
+                AddKey(0x0A, "ZR_Left_Shift_Down");
+                AddKey(0x0B, "ZR_Left_PowerUp");
+                AddKey(0x0C, "ZR_Left_On");
 
-                AddKey(0x0C, "ZR_Right_Shift_Up");
-                AddKey(0x0D, "ZR_Right_Shift_Down");
-                AddKey(0x0E, "ZR_Right_PowerUp");
-                AddKey(0x0F, "ZR_Right_On");
+                AddKey(0x0D, "ZR_Right_Shift_Up");
+                AddKey(0x0E, "ZR_Right_Shift_Down");
+                AddKey(0x10, "ZR_Right_PowerUp");
+                AddKey(0x11, "ZR_Right_On");
 
                 AddKey(0x20, "ZR_Left_Joy", true);
                 AddKey(0x21, "ZR_Right_Joy", true);
@@ -167,6 +167,9 @@ namespace BLEReceiver.Ble.Devices.Services
                     }
 
                     PadKeys[keyId].AnalogValue = value;
+                    // Set before Pressed, whose key press raises the steering or braking reading
+                    // that RightPad picks the side of.
+                    RightPad = RightPadKeyIds.Contains(keyId);
                     PadKeys[keyId].Pressed = (value != 0);
 
                     // The loop stops at the first analog key that is pressed, so keyId still names
