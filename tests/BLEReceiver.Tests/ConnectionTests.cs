@@ -63,10 +63,13 @@ namespace BLEReceiver.Tests
             await ConnectAsync(strap);
             await ConnectAsync(pod);
             await ConnectAsync(meter);
-            meter.Disconnect();
+            // The sport is updated after the connect event, and a sport left by an earlier test is
+            // reset to Unknown by the strap.
+            WaitUntil(() => Sports.LastOrDefault() == BLE_Receiver.SportType.Cycling, "the power meter sets cycling");
+            Radio.Remove(meter);
 
             Assert.Equal(0xC30000000003UL, Disconnected.Single());
-            Assert.Equal(new[] { BLE_Receiver.SportType.Running, BLE_Receiver.SportType.Cycling, BLE_Receiver.SportType.Running }, Sports.ToArray());
+            Assert.Equal(new[] { BLE_Receiver.SportType.Running, BLE_Receiver.SportType.Cycling, BLE_Receiver.SportType.Running }, Sports.SkipWhile(s => s == BLE_Receiver.SportType.Unknown));
             Assert.False(BLE_Receiver.PowerDeviceInfo.Present);
         }
 

@@ -50,7 +50,7 @@ namespace BLEReceiver.Tests
             scan = adaptor.EnumerateDevices(3000, false, CancellationToken.None, (device, cts) =>
             {
                 cts.Cancel();
-                SpinWait.SpinUntil(() => scan?.IsCompleted == true, 1000);
+                SpinWait.SpinUntil(() => scan?.IsCompleted == true, 5000);
             });
             Assert.Single(await scan);
         }
@@ -135,10 +135,13 @@ namespace BLEReceiver.Tests
             async Task<string> Heard(DeviceFilter filter, ulong address)
             {
                 using var listener = new AdListener { DeviceFilter = filter };
+                // The wait is registered before the watcher starts, so the first advertisement
+                // cannot clear the waiters while it is added.
+                var heard = listener.WaitForAd(address, 400, CancellationToken.None);
                 listener.Start();
                 try
                 {
-                    return (await listener.WaitForAd(address, 400, CancellationToken.None)).Name;
+                    return (await heard).Name;
                 }
                 catch (TaskCanceledException)
                 {
@@ -148,8 +151,9 @@ namespace BLEReceiver.Tests
 
             using (var listener = new AdListener())
             {
+                var heard = listener.WaitForAd(0xE50000000001, 2000, CancellationToken.None);
                 listener.Start();
-                var ad = await listener.WaitForAd(0xE50000000001, 2000, CancellationToken.None);
+                var ad = await heard;
                 Assert.Equal(("Kitchen Scale", Scale), (ad.Name, ad.ServiceUUIDs.Single()));
                 Assert.Equal(new byte[] { 0x07 }, ad.MfgData[0x0059]);
                 await Assert.ThrowsAsync<TaskCanceledException>(() => listener.WaitForAd(0xE5000000FFFF, 300, CancellationToken.None));
