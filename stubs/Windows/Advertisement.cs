@@ -48,12 +48,13 @@ namespace Windows.Devices.Bluetooth.Advertisement
             {
                 while (!running.IsCancellationRequested)
                 {
+                    // As with a radio, the first advertisement is heard a while after Start.
+                    await Task.Delay(ADVERTISING_INTERVAL_MS);
                     foreach (var peripheral in Radio.InRange().Where(p => !p.Connected))
                     {
                         if (!running.IsCancellationRequested)
                             Received?.Invoke(this, new BluetoothLEAdvertisementReceivedEventArgs(peripheral));
                     }
-                    await Task.Delay(ADVERTISING_INTERVAL_MS);
                 }
             });
         }
