@@ -40,7 +40,7 @@ namespace BLEReceiver.Tests
             Assert.NotEmpty(Powers);
             Assert.Equal(8.4f, Speeds.Single(), 3);
             Assert.Equal(new byte[] { 60 }, Cadences.ToArray());
-            Assert.Equal(BLE_Receiver.SportType.Cycling, Sports.Last());
+            WaitUntil(() => Sports.LastOrDefault() == BLE_Receiver.SportType.Cycling, "the sport is cycling");
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace BLEReceiver.Tests
             Assert.Equal(new[] { 5.0f }, Speeds.ToArray());
             Assert.Equal(new byte[] { 85 }, Cadences.ToArray());
             Assert.Equal(new[] { 1.25f }, Strides.ToArray());
-            Assert.Equal(BLE_Receiver.SportType.Running, Sports.Last());
+            WaitUntil(() => Sports.LastOrDefault() == BLE_Receiver.SportType.Running, "the sport is running");
             Assert.Equal(0x08, BLE_Receiver.RunningDeviceInfo.CapabilitiesMap & 0x08);
         }
 

@@ -31,6 +31,16 @@ namespace BLEReceiver.Tests
         protected readonly ConcurrentQueue<string> KeyReleases = new ConcurrentQueue<string>();
         protected readonly ConcurrentQueue<BLE_Receiver.BLEReceiverDeviceInfo> PowerSources = new ConcurrentQueue<BLE_Receiver.BLEReceiverDeviceInfo>();
 
+        /// <summary>
+        /// The tests wait by blocking pool threads, and the receiver and the stand-in work on pool
+        /// threads too; with the default minimum of one thread a core, that work waits about half
+        /// a second for each thread the pool adds.
+        /// </summary>
+        static ReceiverTest()
+        {
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         protected ReceiverTest()
         {
             BLE_Receiver.DeviceConnectedEvent += OnConnected;
@@ -81,6 +91,7 @@ namespace BLEReceiver.Tests
 
         /// <summary>
         /// Puts the peripherals in range, starts the receiver and waits until each has connected.
+        /// The receiver updates the sport after the connect event, so tests wait for the sport.
         /// </summary>
         protected async Task ConnectAsync(params Peripheral[] peripherals)
         {
