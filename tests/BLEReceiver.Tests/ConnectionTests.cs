@@ -63,9 +63,8 @@ namespace BLEReceiver.Tests
             await ConnectAsync(strap);
             await ConnectAsync(pod);
             await ConnectAsync(meter);
-            // The sport is updated after the connect event, and a sport left by an earlier test is
-            // reset to Unknown by the strap.
-            WaitUntil(() => Sports.LastOrDefault() == BLE_Receiver.SportType.Cycling, "the power meter sets cycling");
+            // A sport left by an earlier test is reset to Unknown by the strap.
+            WaitForSport(BLE_Receiver.SportType.Cycling);
             Radio.Remove(meter);
 
             Assert.Equal(0xC30000000003UL, Disconnected.Single());

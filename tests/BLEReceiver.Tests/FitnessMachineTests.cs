@@ -20,7 +20,7 @@ namespace BLEReceiver.Tests
             Assert.Contains(7.5f, Speeds);
             Assert.Equal(new byte[] { 90 }, Cadences.ToArray());
             Assert.Equal(new short[] { 200 }, Powers.ToArray());
-            WaitUntil(() => Sports.LastOrDefault() == BLE_Receiver.SportType.Cycling, "the sport is cycling");
+            WaitForSport(BLE_Receiver.SportType.Cycling);
 
             await BLE_Receiver.SetPowerTarget(200);
             Assert.Equal("05-C8-00", Hex(controlPoint.Writes.Last()));
@@ -84,7 +84,7 @@ namespace BLEReceiver.Tests
             data.Notify(Packet((ushort)0x0000, (ushort)1800));
 
             Assert.Equal(new[] { 5.0f }, Speeds.ToArray());
-            WaitUntil(() => Sports.LastOrDefault() == BLE_Receiver.SportType.Running, "the sport is running");
+            WaitForSport(BLE_Receiver.SportType.Running);
             await BLE_Receiver.SetSimulationParameters(2.5f, 0.004f, 0.6f, 2.5f, 1.0f);
             Assert.Equal("03-19-00", Hex(controlPoint.Writes.Last()));
         }

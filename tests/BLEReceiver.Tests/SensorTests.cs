@@ -40,7 +40,7 @@ namespace BLEReceiver.Tests
             Assert.NotEmpty(Powers);
             Assert.Equal(8.4f, Speeds.Single(), 3);
             Assert.Equal(new byte[] { 60 }, Cadences.ToArray());
-            WaitUntil(() => Sports.LastOrDefault() == BLE_Receiver.SportType.Cycling, "the sport is cycling");
+            WaitForSport(BLE_Receiver.SportType.Cycling);
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace BLEReceiver.Tests
             Assert.Equal(new[] { 5.0f }, Speeds.ToArray());
             Assert.Equal(new byte[] { 85 }, Cadences.ToArray());
             Assert.Equal(new[] { 1.25f }, Strides.ToArray());
-            WaitUntil(() => Sports.LastOrDefault() == BLE_Receiver.SportType.Running, "the sport is running");
+            WaitForSport(BLE_Receiver.SportType.Running);
             Assert.Equal(0x08, BLE_Receiver.RunningDeviceInfo.CapabilitiesMap & 0x08);
         }
 

@@ -91,7 +91,6 @@ namespace BLEReceiver.Tests
 
         /// <summary>
         /// Puts the peripherals in range, starts the receiver and waits until each has connected.
-        /// The receiver updates the sport after the connect event, so tests wait for the sport.
         /// </summary>
         protected async Task ConnectAsync(params Peripheral[] peripherals)
         {
@@ -100,6 +99,14 @@ namespace BLEReceiver.Tests
             Assert.True(await BLE_Receiver.Start());
             foreach (var peripheral in peripherals)
                 WaitUntil(() => Connected.Contains(peripheral.Address), $"{peripheral.Name} connects");
+        }
+
+        /// <summary>
+        /// The receiver updates the sport after the connect event, so tests wait for the sport.
+        /// </summary>
+        protected void WaitForSport(BLE_Receiver.SportType sport)
+        {
+            WaitUntil(() => Sports.LastOrDefault() == sport, $"the sport is {sport}");
         }
 
         protected static void WaitUntil(Func<bool> condition, string what, int timeoutMs = 3000)
