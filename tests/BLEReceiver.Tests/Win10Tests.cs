@@ -75,13 +75,29 @@ namespace BLEReceiver.Tests
             Assert.Null(await adaptor.EnumerateServices(info));
         }
 
+        /// <summary>
+        /// Takes a peripheral out of range once its name is written.
+        /// </summary>
+        sealed class OutOfRangeWhenNamed : StringWriter
+        {
+            public Peripheral Peripheral;
+
+            public override void Write(string value)
+            {
+                base.Write(value);
+                if (value.Contains($"Device Name: {Peripheral.Name},"))
+                    Radio.Remove(Peripheral);
+            }
+        }
+
         [Fact]
         public async Task PairedDevicesAreLoggedWithTheirServices()
         {
+            var leaving = InRange(0xE30000000003, "Leaving Scale", paired: true);
             InRange(0xE30000000001, "Paired Scale", paired: true);
             InRange(0xE30000000002, "Other Scale");
             var console = Console.Out;
-            var output = new StringWriter();
+            var output = new OutOfRangeWhenNamed { Peripheral = leaving };
             BLE_Receiver.LogLevel = Log.LogLevels.Debug;
             Console.SetOut(output);
             try

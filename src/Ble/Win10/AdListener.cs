@@ -12,6 +12,10 @@ namespace Ble.Win10
     public class AdListener : IDisposable
     {
         public Dictionary<ulong, AdvertisedInfo> ReceivedInfo = new Dictionary<ulong, AdvertisedInfo>();
+        /// <summary>
+        /// The watcher thread and the callers' threads both change ReceivedInfo and the waiters,
+        /// so every access holds the lock on this dictionary.
+        /// </summary>
         protected Dictionary<ulong, List<Action<ulong>>> _waiters = new Dictionary<ulong, List<Action<ulong>>>();
 
         public DeviceFilter DeviceFilter;
@@ -33,25 +37,28 @@ namespace Ble.Win10
         {
             var tcs = new TaskCompletionSource<AdvertisedInfo>();
             // Either caller cancellation or the timeout cancels the task, and awaiting it then
-            // throws TaskCanceledException.
-            cancel.Register(() => tcs.TrySetCanceled());
+            // throws TaskCanceledException; the registrations and the timeout source are released
+            // either way.
+            using var registration = cancel.Register(() => tcs.TrySetCanceled());
 
-            var cts = new CancellationTokenSource(timeoutMs);
+            using var cts = new CancellationTokenSource(timeoutMs);
             cts.Token.Register(() => tcs.TrySetCanceled());
 
-            // The list may be null because the receive handler nulls it after notifying, so it is
-            // recreated here.
-            if (!_waiters.ContainsKey(bluetoothAddr) || _waiters[bluetoothAddr] == null)
+            lock (_waiters)
             {
-                _waiters[bluetoothAddr] = new List<Action<ulong>>();
+                // The list may be null because the receive handler nulls it after notifying, so it
+                // is recreated here.
+                if (!_waiters.ContainsKey(bluetoothAddr) || _waiters[bluetoothAddr] == null)
+                {
+                    _waiters[bluetoothAddr] = new List<Action<ulong>>();
+                }
+                _waiters[bluetoothAddr].Add(addr =>
+                {
+                    tcs.TrySetResult(ReceivedInfo[addr]);
+                });
             }
-            _waiters[bluetoothAddr].Add(addr =>
-            {
-                tcs.TrySetResult(ReceivedInfo[addr]);
-            });
 
             var result = await tcs.Task;
-            cts.Dispose();
 
             return result;
         }
@@ -69,13 +76,16 @@ namespace Ble.Win10
             {
                 throw new Exception("Could not start Bluetooth");
             }
-            _waiters[0] = new List<Action<ulong>> {
-                addr => { 
-                    var data = ReceivedInfo[addr];
-                    if (data.ServiceUUIDs.Count > 0)                    
-                        onFound?.Invoke(data); 
-                }
-            };
+            lock (_waiters)
+            {
+                _waiters[0] = new List<Action<ulong>> {
+                    addr => { 
+                        var data = ReceivedInfo[addr];
+                        if (data.ServiceUUIDs.Count > 0)                    
+                            onFound?.Invoke(data); 
+                    }
+                };
+            }
 
             // Await the timeout
             try
@@ -87,7 +97,10 @@ namespace Ble.Win10
             catch (TaskCanceledException) { }
 
             // This includes devices stored before this call, not only those found during the wait.
-            return ReceivedInfo.Values.ToArray();
+            lock (_waiters)
+            {
+                return ReceivedInfo.Values.ToArray();
+            }
         }
 
         private void _adWatcher_Received(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args)
@@ -163,48 +176,57 @@ namespace Ble.Win10
                 DataSections = dataSections
             };
 
-            // This is computed before ReceivedInfo is overwritten below, otherwise it would always
-            // be false.
-            bool wasFirstTime = !ReceivedInfo.ContainsKey(args.BluetoothAddress);
+            lock (_waiters)
+            {
+                // This is computed before ReceivedInfo is overwritten below, otherwise it would
+                // always be false.
+                bool wasFirstTime = !ReceivedInfo.ContainsKey(args.BluetoothAddress);
 
-            // Stored before the waiters run, because they read ReceivedInfo[addr].
-            ReceivedInfo[args.BluetoothAddress] = info;
-            if (_waiters.ContainsKey(args.BluetoothAddress) && _waiters[args.BluetoothAddress] != null)
-            {
-                // Message any waiters that we got an advertisement from that device
-                foreach (var waiter in _waiters[args.BluetoothAddress])
+                // Stored before the waiters run, because they read ReceivedInfo[addr].
+                ReceivedInfo[args.BluetoothAddress] = info;
+                if (_waiters.ContainsKey(args.BluetoothAddress) && _waiters[args.BluetoothAddress] != null)
                 {
-                    waiter(args.BluetoothAddress);
+                    // Message any waiters that we got an advertisement from that device
+                    foreach (var waiter in _waiters[args.BluetoothAddress])
+                    {
+                        waiter(args.BluetoothAddress);
+                    }
                 }
-            }
-            // Key 0 holds the "any device" callbacks from Enumerate. They fire only the first time
-            // an address is stored, not on repeated advertisements.
-            if (wasFirstTime && _waiters.ContainsKey(0))
-            {
-                foreach (var waiter in _waiters[0])
+                // Key 0 holds the "any device" callbacks from Enumerate. They fire only the first
+                // time an address is stored, not on repeated advertisements.
+                if (wasFirstTime && _waiters.ContainsKey(0))
                 {
-                    // First() cannot throw here because advertisements without service UUIDs were
-                    // already dropped.
-                    Log.Verbose($"NEW Adv {info.FormattedAddress} {info.Name} {info.ServiceUUIDs.First()}");
-                    waiter(args.BluetoothAddress);
+                    foreach (var waiter in _waiters[0])
+                    {
+                        // First() cannot throw here because advertisements without service UUIDs
+                        // were already dropped.
+                        Log.Verbose($"NEW Adv {info.FormattedAddress} {info.Name} {info.ServiceUUIDs.First()}");
+                        waiter(args.BluetoothAddress);
+                    }
                 }
+                // After notifying, the list for this address is cleared, so each WaitForAd
+                // registration fires at most once. A later WaitForAd must register again.
+                _waiters[args.BluetoothAddress] = null;
             }
-            // After notifying, the list for this address is cleared, so each WaitForAd
-            // registration fires at most once. A later WaitForAd must register again.
-            _waiters[args.BluetoothAddress] = null;
         }
 
         public void RemoveWaiters(ulong address)
         {
-            _waiters.Remove(address);
-            // Forgetting the stored info means the next advertisement from this address counts as
-            // first-seen again.
-            ReceivedInfo.Remove(address);
+            lock (_waiters)
+            {
+                _waiters.Remove(address);
+                // Forgetting the stored info means the next advertisement from this address counts
+                // as first-seen again.
+                ReceivedInfo.Remove(address);
+            }
         }
 
         public void Dispose()
         {
-            _waiters.Clear();
+            lock (_waiters)
+            {
+                _waiters.Clear();
+            }
             _adWatcher.Stop();
         }
     }

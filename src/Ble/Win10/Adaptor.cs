@@ -30,7 +30,7 @@ namespace Ble.Win10
             var cts = new System.Threading.CancellationTokenSource();
             // A linked source lets the watcher events and the caller's token both end the wait
             // without cancelling the caller's own token.
-            cancel.Register(() => cts.Cancel());
+            using var registration = cancel.Register(() => cts.Cancel());
 
             deviceWatcher.Added += (s, a) =>
             {
@@ -114,6 +114,7 @@ namespace Ble.Win10
             }
 
             var dev = new BasicDeviceInfo(device.Name, address, device.DeviceId);
+            device.Dispose();
             return dev;
         }
 
@@ -140,6 +141,7 @@ namespace Ble.Win10
             // Any GATT failure also yields null, so null and an empty list mean different things.
             if (result.Status != GattCommunicationStatus.Success)
             {
+                device.Dispose();
                 return null;
             }
 
@@ -173,9 +175,9 @@ namespace Ble.Win10
 
                 var s = new ServiceInfo() { Uuid = service.Uuid.ToString(), Characteristics = characteristics };
                 services.Add(s);
+                service.Dispose();
             }
 
-            // The device is disposed only on the success path.
             device.Dispose();
             return services;
         }

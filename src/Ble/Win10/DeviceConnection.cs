@@ -28,6 +28,12 @@ namespace Ble.Win10
             if (BasicDeviceInfo == null)
                 throw new TypeAccessException("Expected Ble.Win10.DeviceInfo");
 
+            // A device object from an earlier Connect is released first.
+            if (_device != null)
+            {
+                _device.ConnectionStatusChanged -= _device_ConnectionStatusChanged;
+                _device.Dispose();
+            }
             // FromIdAsync can return null when no device matches the id, so the null check below
             // decides the result.
             _device = await WinDevice.FromIdAsync(BasicDeviceInfo.WindowsId);
@@ -135,7 +141,8 @@ namespace Ble.Win10
 
                 if (svc == null)
                 {
-                    svcResult = await _device.GetGattServicesAsync();
+                    // The fallback asks the device itself, in case the cached list is stale.
+                    svcResult = await _device.GetGattServicesAsync(BluetoothCacheMode.Uncached);
 
                     if (svcResult.Status != GattCommunicationStatus.Success)
                         BLEReceiver.Log.Warning("Failed to connect: " + svcResult.Status.ToString());

@@ -21,17 +21,21 @@ namespace Ble.Win10
             {
                 BLEReceiver.Log.Debug($"Device Name: {device.Name}, ID: {device.Id}, {device.Pairing}");
 
-                // FromIdAsync can yield null for a device it cannot open, and the next line would
-                // then throw, stopping the rest of the listing.
+                // FromIdAsync yields null for a device it cannot open, which is skipped so the rest
+                // are still listed.
                 BluetoothLEDevice bleDevice = await BluetoothLEDevice.FromIdAsync(device.Id);
+                if (bleDevice == null)
+                    continue;
                 var services = await bleDevice.GetGattServicesAsync();
                 if(services.Services.Count>0)
                 {
                     foreach(var s in services.Services)
                     {
                         BLEReceiver.Log.Debug($"  Service UUID: {s.Uuid}");
+                        s.Dispose();
                     }
                 }
+                bleDevice.Dispose();
             }
         }
     }
