@@ -1,5 +1,9 @@
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using Ble.Devices;
+using Ble.Devices.Services;
+using Ble.Win10;
 using BleStandIn;
 using Xunit;
 
@@ -90,6 +94,24 @@ namespace BLEReceiver.Tests
             Assert.False(strap.Connected || bike.Connected);
             Assert.False(BLE_Receiver.HeartRateDeviceInfo.Present);
             Assert.False(await BLE_Receiver.Update());
+        }
+
+        [Fact]
+        public async Task ADeviceConnectsAgainAfterItsDisconnect()
+        {
+            // It advertises no service, so the receiver leaves it alone.
+            var strap = new Peripheral(0xC60000000001, "Strap");
+            var measurement = strap.AddService(Sensors.Uuid(0x180D)).AddCharacteristic(Sensors.Uuid(0x2A37), Sensors.Notify);
+            Radio.Add(strap);
+            var device = new BLEBaseDevice(DeviceFactory.SensorDeviceType.HR, "Strap");
+            var info = await new Adaptor().GetDevice(strap.Address);
+            Assert.True(await device.Connect(info));
+            await device.Disconnect();
+
+            Assert.True(await device.Connect(info));
+            await device.Start(CancellationToken.None);
+            measurement.Notify(new byte[] { 0x00, 75 });
+            Assert.Equal(75, ((IHeartRateService)device.GetService(typeof(IHeartRateService))).HeartRate);
         }
     }
 }

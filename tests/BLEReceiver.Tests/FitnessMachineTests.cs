@@ -11,6 +11,8 @@ namespace BLEReceiver.Tests
         {
             bool answering = false;
             var bike = Sensors.FitnessMachine(0xB10000000001, false, out var data, out var controlPoint, () => answering);
+            // Resistance levels 0 to 1000, above what the one-byte target holds.
+            bike.Services[0].Characteristics.Single(c => c.Uuid == Sensors.Uuid(0x2AD6)).Value = new byte[] { 0x00, 0x00, 0xE8, 0x03, 0x01, 0x00 };
             BLE_Receiver.AddDevice(0x11, 0);
 
             await ConnectAsync(bike);
@@ -31,8 +33,10 @@ namespace BLEReceiver.Tests
             controlPoint.Notify(new byte[] { 0x80, 0x05, 0x01 });
             await BLE_Receiver.SetSimulationParameters(3.5f, 0.004f, 0.6f, 2.5f, 1.0f);
             Assert.Equal("11-C4-09-5E-01-28-3C", Hex(controlPoint.Writes.Last()));
-            await BLE_Receiver.SetBasicResistance(100);
+            await BLE_Receiver.SetBasicResistance(10);
             Assert.Equal("04-32", Hex(controlPoint.Writes.Last()));
+            await BLE_Receiver.SetBasicResistance(100);
+            Assert.Equal("04-FF", Hex(controlPoint.Writes.Last()));
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Ble.Devices.Services;
 using BleStandIn;
 using Xunit;
 
@@ -63,7 +64,8 @@ namespace BLEReceiver.Tests
 
         /// <summary>
         /// A 16-bit crank count that wraps from 65535 to 1 is two revolutions, for a power meter
-        /// and for a speed/cadence sensor alike.
+        /// and for a speed/cadence sensor alike. On a cadence-only sensor, the speed taken from
+        /// the cadence stops with it.
         /// </summary>
         [Fact]
         public async Task CadenceCountsACrankCountThatWraps()
@@ -78,10 +80,16 @@ namespace BLEReceiver.Tests
             power.Notify(Packet((ushort)0x0020, (short)200, (ushort)1, (ushort)4741));
             Assert.Equal(new byte[] { 70 }, Cadences.ToArray());
 
+            sensor.Services[0].Characteristics[1].Value = new byte[] { 0x02, 0x00 };
             await ConnectAsync(sensor);
             speedCadence.Notify(Packet((byte)0x02, (ushort)65535, (ushort)3000));
             speedCadence.Notify(Packet((byte)0x02, (ushort)1, (ushort)4741));
             Assert.Equal(new byte[] { 70, 70 }, Cadences.ToArray());
+
+            var csc = (CSCService)CurrentDevices.GetByAddress(sensor.Address).GetService(typeof(IVirtualPowerService));
+            Assert.True(csc.Speed > 0);
+            WaitUntil(() => csc.Cadence == 0, "cadence stops", 7000);
+            Assert.Equal(0, csc.Power);
         }
 
         [Fact]

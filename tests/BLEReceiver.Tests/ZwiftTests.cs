@@ -81,6 +81,15 @@ namespace BLEReceiver.Tests
             minusPressed[^1] ^= 0x01;
             peer.Notifications.Notify(minusPressed);
             Assert.Equal(2, KeyPresses.Count);
+
+            // A hub that connects later, with no key exchange of its own, leaves the Click's keys
+            // alone.
+            var hub = Sensors.FitnessMachine(0xD20000000002, false, out _, out _, null, Sensors.Uuid(0x1826), Sensors.ZwiftService);
+            new ZwiftPeer(hub.AddService(Sensors.ZwiftService), false);
+            BLE_Receiver.AddDevice(0x11, 0);
+            await ConnectAsync(hub);
+            peer.Send(Message(0x37, new ClickKeyPadStatus { ButtonPlus = PlayButtonStatus.On, ButtonMinus = PlayButtonStatus.Off }));
+            Assert.Equal(3, KeyPresses.Count);
             var info = BLE_Receiver.KeyPadDeviceInfo;
             Assert.True(info.Present);
             Assert.Equal((byte)0x10, info.DeviceType);
@@ -121,14 +130,22 @@ namespace BLEReceiver.Tests
             var play = new PlayCommand { CommandContents = new PlayCommandContents { CommandParameters = new PlayCommandParameters { HapticPattern = 0x1E, Param1 = 2, Param2 = 0 } } };
             Assert.Equal(Hex(Message(0x12, play)), Hex(peer.ControlPoint.Writes.Last()));
 
-            int BrickPatterns() => peer.ControlPoint.Writes.Count(w => w[0] == 0x12 && PlayCommand.Parser.ParseFrom(w, 1, w.Length - 1).CommandContents.CommandParameters.HapticPattern == 0x43);
-            await BLE_Receiver.SetRoadFeel(RoadFeel.Brick, 50, 8f);
-            WaitUntil(() => BrickPatterns() >= 3, "brick pattern repeats");
+            int Patterns(uint pattern) => peer.ControlPoint.Writes.Count(w => w[0] == 0x12 && PlayCommand.Parser.ParseFrom(w, 1, w.Length - 1).CommandContents.CommandParameters.HapticPattern == pattern);
             await BLE_Receiver.SetRoadFeel(RoadFeel.Smooth, 0, 8f);
             Thread.Sleep(300);
-            int afterSmooth = BrickPatterns();
+            Assert.Equal(0, Patterns(0));
+            await BLE_Receiver.SetRoadFeel(RoadFeel.Brick, 50, 8f);
+            WaitUntil(() => Patterns(0x43) >= 3, "brick pattern repeats");
+            await BLE_Receiver.SetRoadFeel(RoadFeel.Smooth, 0, 8f);
+            Thread.Sleep(300);
+            int afterSmooth = Patterns(0x43);
             Thread.Sleep(600);
-            Assert.Equal(afterSmooth, BrickPatterns());
+            Assert.Equal(afterSmooth, Patterns(0x43));
+
+            // Concrete plates while stopped, then at 10 m/s: a click every 6 m resumes.
+            await BLE_Receiver.SetRoadFeel(RoadFeel.ConcretePlates, 50, 0f);
+            await BLE_Receiver.SetRoadFeel(RoadFeel.ConcretePlates, 50, 10f);
+            WaitUntil(() => Patterns(0x45) >= 3, "plates pattern repeats", 8000);
 
             Assert.Equal(0x01, BLE_Receiver.KeyPadDeviceInfo.CapabilitiesMap & 0x01);
             Assert.True(BLE_Receiver.SteeringDeviceInfo.Present);

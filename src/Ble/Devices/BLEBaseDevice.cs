@@ -85,11 +85,11 @@ namespace Ble.Devices
                         {
                             this.AddService(service.Uuid, customService);
 
-                            // The non-short-circuit & makes every remaining service still get
-                            // configured after one fails, while success stays false once any
-                            // fails.
-                            success = success & await ServiceList[service.Uuid].ConfigureChars(this);
-                            if (!success)
+                            // Every remaining service still gets configured after one fails, while
+                            // success stays false once any fails; only the failing one is logged.
+                            bool configured = await ServiceList[service.Uuid].ConfigureChars(this);
+                            success = success & configured;
+                            if (!configured)
                             {
                                 BLEReceiver.Log.Error($"Service {service.Uuid} in {deviceInfo.Name} could not be configured properly.");
                             }
@@ -128,7 +128,8 @@ namespace Ble.Devices
         public async override Task Disconnect()
         {
             // Every caller may reach this (Close, no-data timers, write failures); only the first
-            // disposes the services and closes the link.
+            // disposes the services and closes the link. The services are then forgotten, so a
+            // later Connect builds new ones.
             if (Disconnecting)
                 return;
             Disconnecting = true;
@@ -136,6 +137,7 @@ namespace Ble.Devices
             {
                 service.Dispose();
             }
+            ServiceList.Clear();
             await base.Disconnect();
         }
 
@@ -177,9 +179,9 @@ namespace Ble.Devices
 
             if (compatibleServices != null && compatibleServices.Count > 0)
             {
-                // A UUID missing from the preference list gets index -1 and so sorts ahead of
-                // every listed one. The lookup throws if the interface has no entry.
-                var orderByPreference = compatibleServices.OrderBy(s => ServiceFactory.ServicePreference[interfaceType].IndexOf(s.ServiceUuid));
+                // A UUID missing from the preference list gets index -1, which as unsigned sorts
+                // after every listed one. The lookup throws if the interface has no entry.
+                var orderByPreference = compatibleServices.OrderBy(s => (uint)ServiceFactory.ServicePreference[interfaceType].IndexOf(s.ServiceUuid));
 
                 return orderByPreference.FirstOrDefault().ServiceUuid;
             }

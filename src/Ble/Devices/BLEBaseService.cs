@@ -92,10 +92,9 @@ namespace Ble.Devices
              
             if (chars!=null) {
 
-                 // List.ForEach does not await an async lambda. The subscriptions may still be
-                 // pending when CharsConfigured is set and true is returned, and exceptions thrown
-                 // after the first await are not observed here.
-                 chars.ForEach( async (Characteristic ch) =>
+                 // Every subscription is awaited, so they are done before CharsConfigured is set and
+                 // true is returned, and an exception reaches the caller.
+                 await Task.WhenAll(chars.Select( async (Characteristic ch) =>
                   {
                       string uuid = ch.GetUUID().ToString();
                       _presentChars[uuid] = new CharacteristicAccessor();
@@ -104,9 +103,9 @@ namespace Ble.Devices
 
                       if(_supportedChars.ContainsKey(uuid))
                       {
-                          // Only an empty string is skipped here. A null name, the default of
-                          // AddSupportedCharUuid, overwrites the UUID fallback with null.
-                          if(_supportedChars[uuid].FriendlyName != "")
+                          // A null name, the default of AddSupportedCharUuid, or an empty one keeps
+                          // the UUID fallback.
+                          if(!string.IsNullOrEmpty(_supportedChars[uuid].FriendlyName))
                                 _presentChars[uuid].FriendlyName = _supportedChars[uuid].FriendlyName;
 
                           _presentChars[uuid].Callback = _supportedChars[uuid].Callback;
@@ -116,7 +115,7 @@ namespace Ble.Devices
                             await EnableNotifyOrIndicate(uuid);
                       }
 
-                  });
+                  }));
                  CharsConfigured = true;
                  return true;
             }
@@ -296,15 +295,18 @@ namespace Ble.Devices
 
         /// <summary>
         /// Polls the condition every frequency milliseconds. Throws TimeoutException if the timeout
-        /// passes first. The default timeout of -1 waits indefinitely, and the polling task keeps
-        /// running after a timeout.
+        /// passes first, and the polling stops then. The default timeout of -1 waits indefinitely.
         /// </summary>
         protected static async Task WaitUntil(Func<bool> condition, int timeout = -1, int frequency = 25)
         {
-            var waitTask = Task.Run(async () => { while (!condition()) await Task.Delay(frequency); });
+            bool timedOut = false;
+            var waitTask = Task.Run(async () => { while (!timedOut && !condition()) await Task.Delay(frequency); });
 
             if (waitTask != await Task.WhenAny(waitTask, Task.Delay(timeout)))
+            {
+                timedOut = true;
                 throw new TimeoutException();
+            }
         }
 
         public virtual bool IsReady

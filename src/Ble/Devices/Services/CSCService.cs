@@ -153,6 +153,11 @@ namespace Ble.Devices.Services
                 _zeroCadenceTimer.Elapsed += (object source, System.Timers.ElapsedEventArgs args) =>
                 {
                     Cadence = 0;
+                    // Speed taken from the cadence stops with it.
+                    if (!IsSpeedSupported)
+                    {
+                        Speed = cadenceToSpeed(Cadence);
+                    }
                     FireMeasurementChangedEvent(typeof(ICadenceService));
                     BLEReceiver.Log.Verbose($"CSCS cadence reset {this.Cadence} Timeout({NO_MESSAGE_RECEIVED_TIMEOUT})");
                 };

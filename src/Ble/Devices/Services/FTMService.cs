@@ -357,7 +357,8 @@ namespace Ble.Devices.Services
                     // A speed timeout zeroes the value and also disconnects the parent device. The
                     // cadence timeout only zeroes its value.
                     Speed = 0.0f;
-                    FireMeasurementChangedEvent(typeof(IPowerService));
+                    // A treadmill reports its speed as a running service, a bike as a power one.
+                    FireMeasurementChangedEvent(IsTreadMill ? typeof(IRunningService) : typeof(IPowerService));
                     BLEReceiver.Log.Verbose($"FTMS speed reset {Speed} Timeout({NO_MESSAGE_RECEIVED_TIMEOUT})");
                     ParentDevice.Disconnect();
                 };
@@ -660,8 +661,9 @@ namespace Ble.Devices.Services
             }
             // resistancePct is on a 0-200 scale. It is mapped onto the device's maximum level and
             // then raised to the device's minimum. For example, 100 with MaxResistanceLevel 100
-            // gives level 50, and 250 is clamped to 200, which gives 100.
-            byte resistanceLevel = (byte)((resistancePct / 200f) * MaxResistanceLevel);
+            // gives level 50, and 250 is clamped to 200, which gives 100. The target is one byte,
+            // so a level above 255 is sent as 255.
+            byte resistanceLevel = (byte)Math.Min((resistancePct / 200f) * MaxResistanceLevel, byte.MaxValue);
 
             if (resistanceLevel < MinResistanceLevel)
             {

@@ -40,15 +40,14 @@ namespace Ble.Devices.Services
         #endregion
 
         /// <summary>
-        /// Static, so every instance shares this buffer; bytes 0-5 also serve as the prefix of the
-        /// ping reply.
+        /// Each device has its own buffer; bytes 0-5 also serve as the prefix of the ping reply.
         /// </summary>
-        static byte[] PublicKeyExchangeMessage = new byte[72];
+        byte[] PublicKeyExchangeMessage = new byte[72];
         /// <summary>
-        /// Static and shared across instances; Start resets it, so starting one device blocks
-        /// encrypted traffic on the others until their exchange completes again.
+        /// Each device has its own; Start resets it, so this device's encrypted traffic waits for
+        /// its own exchange.
         /// </summary>
-        static bool KeyExchangeComplete = false;
+        bool KeyExchangeComplete = false;
 
         // encrypted channel
         private const string NOTIFICATION_CHAR_NAME = "Zwift Notifications";
@@ -56,7 +55,7 @@ namespace Ble.Devices.Services
         private const string INDICATION_CHAR_NAME = "Zwift Indications";
 
         const float MAX_ANGLE_VALUE = 35.0f;
-        private static byte[] PublicKeyRawByteArray;
+        private byte[] PublicKeyRawByteArray;
         /// <summary>
         /// Holds the last decrypted notification so that a repeat can be reported as unchanged
         /// rather than parsed again.

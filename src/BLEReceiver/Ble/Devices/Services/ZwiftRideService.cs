@@ -209,6 +209,7 @@ namespace BLEReceiver.Ble.Devices.Services
 
             StatusUnchangedEvent -= HandleButtonStatusUnchanged;
             StatusChangedEvent -= HandleButtonStatusChanged;
+            _tokenSource?.Cancel();
 
             base.Dispose();
         }
@@ -421,7 +422,9 @@ namespace BLEReceiver.Ble.Devices.Services
             {
                 // Delay between clicks is measured in distance not time.
                 // Constant = 6m https://forums.tacxtraining.com/attachments/flatroad-pdf.29852/
-                delay = (int)((6f / speed) * 1000);
+                // Below 1 m/s, and when stopped, the clicks come every 6 s, so the running loop
+                // still picks up a new speed.
+                delay = (int)Math.Min((6f / speed) * 1000, 6000);
             }
             else if (surface == RoadFeel.CattleGrid)
                 delay = 400;
@@ -445,15 +448,15 @@ namespace BLEReceiver.Ble.Devices.Services
                 // km/h.
                 Log.Debug($"Setting road feel in ZP surface {surface}/{pattern} speed{(int)(speed * 3.6f)} kmh delay {_currentRoadFeelDelay}");
 
-                // Only Smooth stops the loop. Any other surface starts a new loop when none is
-                // running, and otherwise reuses the running one.
+                // Only Smooth stops the loop, and it starts none. Any other surface starts a new
+                // loop when none is running, and otherwise reuses the running one.
                 if (_taskRoadFeel != null && surface == RoadFeel.Smooth)
                 {
                     _tokenSource.Cancel();
                     _taskRoadFeel = null;
                     Log.Debug($"Cancelling road feel in ZP surface {_currentHapticValue}");
                 }
-                else
+                else if (surface != RoadFeel.Smooth)
                 {
                     if (_taskRoadFeel == null)
                     {
