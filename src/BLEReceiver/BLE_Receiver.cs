@@ -530,11 +530,14 @@ namespace BLEReceiver
 
         /// <summary>
         /// Key events are attributed to the first preferred keypad device, whichever keypad sent
-        /// them.
+        /// them. With no preferred keypad left, for example when keypads are filtered, a key raises
+        /// nothing.
         /// </summary>
         static void HandleKeyPadKeyPress(GamePadKeyMap.GamePadKey key, bool longPress)
         {
             var ds = CurrentDevices.GetPreferredDevicesForServiceType(typeof(IKeyPadService)).FirstOrDefault();
+            if (ds == null)
+                return;
             var info = BuildDeviceInfo(ds);
             var guid = ds.Device.PreferredService(typeof(IKeyPadService));
             KeyPressEvent?.Invoke(info, guid, key, longPress);
@@ -543,6 +546,8 @@ namespace BLEReceiver
         static void HandleKeyPadKeyRelease(GamePadKeyMap.GamePadKey key, long duration)
         {
             var ds = CurrentDevices.GetPreferredDevicesForServiceType(typeof(IKeyPadService)).FirstOrDefault();
+            if (ds == null)
+                return;
             var info = BuildDeviceInfo(ds);
             var guid = ds.Device.PreferredService(typeof(IKeyPadService));
             KeyReleaseEvent?.Invoke(info, guid, key, duration);
@@ -758,19 +763,14 @@ namespace BLEReceiver
         static bool _cadenceHandled = false;
 
         /// <summary>
-        /// The first call creates the cancellation source and enumerates advertisements. When a
-        /// source already exists, the call cancels it and returns true at once without enumerating.
-        /// A failed enumeration returns false and leaves the in-progress flag set.
+        /// Each call cancels the source of the previous search, if any, and enumerates
+        /// advertisements with a new one. A failed enumeration returns false and clears the
+        /// in-progress flag, so Update can search again.
         /// </summary>
         static async Task<bool> SearchAdvertisings(int timeout)
         {
-            if (_cancelSearch == null)
-                _cancelSearch = new CancellationTokenSource();
-            else
-            {
-                _cancelSearch.Cancel();
-                return true;
-            }
+            _cancelSearch?.Cancel();
+            _cancelSearch = new CancellationTokenSource();
             _advertisingSearchInProgress = true;
             try
             {
@@ -779,6 +779,7 @@ namespace BLEReceiver
             catch (Exception e)
             {
                 Log.Error("SearchAdvertisings error enumerating " + e.Message + ", can't connect");
+                _advertisingSearchInProgress = false;
                 return false;
             }
 
@@ -891,6 +892,13 @@ namespace BLEReceiver
                             UpdateSportType();
                             Log.Information($"Connected {dev.DeviceType} device {dev.BasicDeviceInfo.Name} {dev.BasicDeviceInfo.WindowsId}:{dev.BasicDeviceInfo.AddressString} {dev.DeviceName}");
                         }
+                        else if (dev.BasicDeviceInfo == null)
+                        {
+                            // The device could not be opened, so there is nothing to disconnect;
+                            // its next advertisement counts as new and is tried again.
+                            _adListener.RemoveWaiters(adInfo.Address);
+                            Log.Error("Unable to open device " + adInfo.Name + ":" + adInfo.FormattedAddress);
+                        }
                         else
                         {
                             DisconnectDevice(dev, adInfo.Address);
@@ -908,6 +916,7 @@ namespace BLEReceiver
                 else
                 {
                     Log.Information($"Device {adInfo.Name} of type {dev.DeviceType} is not in the list of expected devices. Dismissing");
+                    _deviceSearchLocked[dev.DeviceType] = false;
                 }
             }
         }
@@ -922,15 +931,25 @@ namespace BLEReceiver
                 DisconnectDevice(dev, address);
         }
 
+        /// <summary>
+        /// A connection that throws counts as failed, so the caller still releases the type's lock.
+        /// </summary>
         static async Task<bool> connectNewDevice(BLEBaseDevice dev, ulong address)
         {
-            var devInfo = await _adaptor.GetDevice(address);
-            if (await dev.Connect(devInfo))
+            try
             {
-                // The device is started with the search token, so cancelling the search also
-                // cancels any device start still under way.
-                await dev.Start(_cancelSearch.Token);
-                return true;
+                var devInfo = await _adaptor.GetDevice(address);
+                if (devInfo != null && await dev.Connect(devInfo))
+                {
+                    // The device is started with the search token, so cancelling the search also
+                    // cancels any device start still under way.
+                    await dev.Start(_cancelSearch.Token);
+                    return true;
+                }
+            }
+            catch (Exception e)
+            {
+                Log.Error($"Connecting to {AdvertisedInfo.FormatAddress(address)} failed: {e.Message}");
             }
             return false;
         }

@@ -149,17 +149,20 @@ namespace BLEReceiver
         {
             List<DeviceScore> deviceScore = new List<DeviceScore>();
 
-            // The lookup and the query below run without holding the lock, so an Add or Remove on
-            // another thread during this call can disturb the enumeration.
-            if (_currentDevices.ContainsKey(interfaceType))
+            // The lookup and the query below hold the lock, so an Add or Remove on another thread
+            // waits until the list is built.
+            lock (_currentDevices)
             {
-                // Leaves out filtered and disconnected devices and puts the highest score first;
-                // for scores 10 and 30 the order is 30 then 10. OrderByDescending is stable, so
-                // equal scores keep the order in which they were added.
-                deviceScore = _currentDevices[interfaceType]
-                    .Where(ds => !DeviceFactory.IsDeviceTypeFiltered(interfaceType, ds.Device.DeviceType) && ds.Device.IsConnected)
-                    .OrderByDescending(ds => ds.Score)
-                    .ToList();
+                if (_currentDevices.ContainsKey(interfaceType))
+                {
+                    // Leaves out filtered and disconnected devices and puts the highest score first;
+                    // for scores 10 and 30 the order is 30 then 10. OrderByDescending is stable, so
+                    // equal scores keep the order in which they were added.
+                    deviceScore = _currentDevices[interfaceType]
+                        .Where(ds => !DeviceFactory.IsDeviceTypeFiltered(interfaceType, ds.Device.DeviceType) && ds.Device.IsConnected)
+                        .OrderByDescending(ds => ds.Score)
+                        .ToList();
+                }
             }
 
             // Gives an empty list, never null, when the interface has no devices.

@@ -96,6 +96,21 @@ namespace BLEReceiver.Tests
             Assert.False(await BLE_Receiver.Update());
         }
 
+        /// <summary>
+        /// A smart bike heard before its type is expected does not keep that type from connecting.
+        /// </summary>
+        [Fact]
+        public async Task ATypeExpectedAfterAnAdvertisementOfItConnects()
+        {
+            var smartBike = new[] { Sensors.Uuid(0x1826), ServiceFactory.WahooService_UUID, Sensors.Uuid(0x1818) };
+            Radio.Add(Sensors.FitnessMachine(0xC50000000001, false, out _, out _, null, smartBike));
+            Assert.True(await BLE_Receiver.Start());
+            Thread.Sleep(300);
+            BLE_Receiver.AddDevice(0x60, 0);
+
+            await ConnectAsync(Sensors.FitnessMachine(0xC50000000002, false, out _, out _, null, smartBike));
+        }
+
         [Fact]
         public async Task ADeviceConnectsAgainAfterItsDisconnect()
         {

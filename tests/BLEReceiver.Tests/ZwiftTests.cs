@@ -83,13 +83,17 @@ namespace BLEReceiver.Tests
             Assert.Equal(2, KeyPresses.Count);
 
             // A hub that connects later, with no key exchange of its own, leaves the Click's keys
-            // alone.
+            // alone; a filtered Click's keys raise nothing.
             var hub = Sensors.FitnessMachine(0xD20000000002, false, out _, out _, null, Sensors.Uuid(0x1826), Sensors.ZwiftService);
             new ZwiftPeer(hub.AddService(Sensors.ZwiftService), false);
             BLE_Receiver.AddDevice(0x11, 0);
             await ConnectAsync(hub);
             peer.Send(Message(0x37, new ClickKeyPadStatus { ButtonPlus = PlayButtonStatus.On, ButtonMinus = PlayButtonStatus.Off }));
             Assert.Equal(3, KeyPresses.Count);
+            Assert.True(BLE_Receiver.FilterDevice(5, 0x10));
+            peer.Send(Message(0x37, new ClickKeyPadStatus { ButtonPlus = PlayButtonStatus.Off, ButtonMinus = PlayButtonStatus.Off }));
+            Assert.Equal(2, KeyReleases.Count);
+            BLE_Receiver.FilterDevice(5, 0);
             var info = BLE_Receiver.KeyPadDeviceInfo;
             Assert.True(info.Present);
             Assert.Equal((byte)0x10, info.DeviceType);
