@@ -738,11 +738,11 @@ namespace BLEReceiver
         }
 
         /// <summary>
-        /// Uses pan value 0 for callers that do not choose a pan.
+        /// Uses HapticPan.Both for callers that do not choose a pan.
         /// </summary>
         public static async Task SetHapticFeedback(Int16 hapticFeedbackValue)
         {
-            await SetHapticFeedback(hapticFeedbackValue, (HapticPan)0);
+            await SetHapticFeedback(hapticFeedbackValue, HapticPan.Both);
         }
         public static async Task SetHapticFeedback(Int16 hapticFeedbackValue, HapticPan pan)
         {

@@ -12,7 +12,7 @@ namespace Ble.Devices
     /// </summary>
     internal static class DeviceFactory
     {
-        private const ushort ZWIFT_MANUFACTURER_ID = 2378;
+        private const ushort ZWIFT_MANUFACTURER_ID = ZwiftBaseService.ZwiftBLEManufacturerId;
 
         /// <summary>
         /// For each service interface, the device types that may supply it and their score. A

@@ -132,7 +132,7 @@ namespace Ble.Devices.Services
             // so you have to do it in the app so it knows when to report back to 0
 
             // set the status return to 0 timer for this service
-            _zeroPowerTimer = new System.Timers.Timer(5000);
+            _zeroPowerTimer = new System.Timers.Timer(NO_MESSAGE_RECEIVED_TIMEOUT);
             // Runs on a timer thread, so Power and the event are set from outside the notification
             // callback.
             _zeroPowerTimer.Elapsed += (object source, System.Timers.ElapsedEventArgs args) =>
@@ -191,7 +191,7 @@ namespace Ble.Devices.Services
             }
             if (_zeroSpeedTimer == null)
             {
-                _zeroSpeedTimer = new System.Timers.Timer(5000);
+                _zeroSpeedTimer = new System.Timers.Timer(NO_MESSAGE_RECEIVED_TIMEOUT);
                 _zeroSpeedTimer.Elapsed += (object source, System.Timers.ElapsedEventArgs args) =>
                 {
                     Speed = 0;
@@ -212,7 +212,7 @@ namespace Ble.Devices.Services
             }
             if (_zeroCadenceTimer == null)
             {
-                _zeroCadenceTimer = new System.Timers.Timer(5000);
+                _zeroCadenceTimer = new System.Timers.Timer(NO_MESSAGE_RECEIVED_TIMEOUT);
                 _zeroCadenceTimer.Elapsed += (object source, System.Timers.ElapsedEventArgs args) =>
                 {
                     Cadence = 0;

@@ -130,7 +130,7 @@ namespace Ble.Devices.Services
             }
             if (_zeroSpeedTimer == null)
             {
-                _zeroSpeedTimer = new System.Timers.Timer(5000);
+                _zeroSpeedTimer = new System.Timers.Timer(NO_MESSAGE_RECEIVED_TIMEOUT);
                 _zeroSpeedTimer.Elapsed += (object source, System.Timers.ElapsedEventArgs args) =>
                 {
                     Speed = 0;
@@ -149,7 +149,7 @@ namespace Ble.Devices.Services
             }
             if (_zeroCadenceTimer == null)
             {
-                _zeroCadenceTimer = new System.Timers.Timer(5000);
+                _zeroCadenceTimer = new System.Timers.Timer(NO_MESSAGE_RECEIVED_TIMEOUT);
                 _zeroCadenceTimer.Elapsed += (object source, System.Timers.ElapsedEventArgs args) =>
                 {
                     Cadence = 0;

@@ -348,7 +348,7 @@ namespace Ble.Devices.Services
             {
                 // The timer is one-shot (AutoReset is false). Each sample calls Stop then Start to
                 // restart the 5 s countdown, so the timer fires only after 5 s with no speed data.
-                _zeroSpeedTimer = new System.Timers.Timer(5000);
+                _zeroSpeedTimer = new System.Timers.Timer(NO_MESSAGE_RECEIVED_TIMEOUT);
                 //After 5 seconds of receiving no messages indicate that the device is disconnected,
                 //otherwise assume that we are no longer receiving messages but the locked speed is equal
                 //to zero.
@@ -379,7 +379,7 @@ namespace Ble.Devices.Services
                 // The cadence timer is one-shot and restarted per sample. When it fires it sets
                 // cadence to 0 and keeps the connection open, because a rider who has stopped
                 // pedalling legitimately reports no cadence.
-                _zeroCadenceTimer = new System.Timers.Timer(5000);
+                _zeroCadenceTimer = new System.Timers.Timer(NO_MESSAGE_RECEIVED_TIMEOUT);
                 //After 5 seconds of receiving no messages assume that the cadence is equal
                 //to zero.
                 _zeroCadenceTimer.Elapsed += delegate
@@ -404,7 +404,7 @@ namespace Ble.Devices.Services
             {
                 // The power timer is one-shot and restarted per sample. When it fires it sets
                 // power to 0 and disconnects the parent device.
-                _zeroPowerTimer = new System.Timers.Timer(5000);
+                _zeroPowerTimer = new System.Timers.Timer(NO_MESSAGE_RECEIVED_TIMEOUT);
                 //After 5 seconds of receiving no messages indicate that the device is disconnected,
                 //otherwise assume that we are no longer receiving messages but the locked power is equal
                 //to zero.

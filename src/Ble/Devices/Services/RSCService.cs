@@ -84,7 +84,7 @@ namespace Ble.Devices.Services {
             // The timer is created only once, so repeated Start calls do not stack Elapsed
             // handlers.
             if (this._zeroSpeedTimer == null) {
-                this._zeroSpeedTimer = new System.Timers.Timer(5000);
+                this._zeroSpeedTimer = new System.Timers.Timer(NO_MESSAGE_RECEIVED_TIMEOUT);
                 this._zeroSpeedTimer.Elapsed += delegate (System.Object source, ElapsedEventArgs args) {
                     this.Speed = 0;
                     this.Cadence = 0;

@@ -68,10 +68,10 @@ namespace Ble.Devices.Services
         public event Action HandshakeExchangeCompleteEvent;
 
         /// <summary>
-        /// 255 is the "no context" value, checked after GetDeviceCryptoContext and passed to
-        /// FreeDeviceCryptoContext even if none was obtained.
+        /// NO_CONTEXT until a context is obtained. It is checked after GetDeviceCryptoContext and
+        /// passed to FreeDeviceCryptoContext even if none was obtained.
         /// </summary>
-        private byte cryptoContextId = 255;
+        private byte cryptoContextId = BLEReceiver.Crypto.BLECryptoWrapper.NO_CONTEXT;
 
         /// <summary>   Constructor. </summary>
         /// <remarks>   2021-02-13. </remarks>
@@ -100,7 +100,7 @@ namespace Ble.Devices.Services
 
                         // Without a crypto context the encrypted channel cannot work, so the
                         // device is dropped instead of carrying on half-connected.
-                        if (cryptoContextId == 255)
+                        if (cryptoContextId == BLEReceiver.Crypto.BLECryptoWrapper.NO_CONTEXT)
                         {
                             BLEReceiver.Log.Error($"Zwift Base Service Could not get Crypto context from BLECrypto {cryptoContextId}");
                             ParentDevice.Disconnect();
