@@ -347,7 +347,7 @@ namespace Ble.Devices
         }
         protected float ConvertDataToFloat(byte[] data, int start = 0)
         {
-            return (float)(BitConverter.ToSingle(data, start));
+            return (BitConverter.ToSingle(data, start));
         }
 
         protected string ConvertDataToString(byte[] data, int start=0)

@@ -295,7 +295,7 @@ namespace Ble.Devices.Services
                     }
 
                     // speed from revolution diff over time diff, with approximation for wheel circumference
-                    Speed = ((float)(wheelRevolutions - _lastWheelRevs) * WheelSizeMeters) / ((float)diff / 2048);
+                    Speed = ((wheelRevolutions - _lastWheelRevs) * WheelSizeMeters) / ((float)diff / 2048);
                     BLEReceiver.Log.Verbose($"CPS Measurement speed {Speed}");
 
                     // since we get the data, reset the timers

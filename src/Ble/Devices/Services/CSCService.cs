@@ -205,7 +205,7 @@ namespace Ble.Devices.Services
                     }
 
                     // speed from revolution diff over time diff, with approximation for wheel circumference
-                    Speed = ((float)(wheelRevolutions - _lastWheelRevs) * WheelSizeMeters) / ((float)diff / 1024);
+                    Speed = ((wheelRevolutions - _lastWheelRevs) * WheelSizeMeters) / ((float)diff / 1024);
                     BLEReceiver.Log.Verbose($"CSCS Measurement speed {Speed}");
 
                     // since we get the data, reset the timers
@@ -249,7 +249,7 @@ namespace Ble.Devices.Services
                     }
 
                     // number of revolutions over time diff
-                    Cadence = (byte)((float)((ushort)(crankRevolutions - _lastCrankRevs) * 60) / ((float)diff / 1024));
+                    Cadence = (byte)(((ushort)(crankRevolutions - _lastCrankRevs) * 60) / ((float)diff / 1024));
                     BLEReceiver.Log.Verbose($"CSCS Measurement cadence {Cadence}");
 
                     // Also we can use Cadence to calculate speed when there is no speed reported
@@ -301,7 +301,7 @@ namespace Ble.Devices.Services
         {
             // For example 2096 mm gives 2.096 m; this changes later speed results, not the current
             // value.
-            WheelSizeMeters = circumference / (float)1000;
+            WheelSizeMeters = circumference / 1000f;
         }
 
         // set custom coefficients for the fake power calculation/polynomial

@@ -217,7 +217,7 @@ namespace Ble.Devices.Services
                     BLEReceiver.Log.Error($"Incorrect message size for key exchange");
                 }
             }
-            else if (data[0] == 0x03c) // < 
+            else if (data[0] == 0x3C) // < 
             {
                 BLEReceiver.Ble.Devices.Services.Protobuf.Zwift.DeviceInformation deviceInformationMessage =
                      BLEReceiver.Ble.Devices.Services.Protobuf.Zwift.DeviceInformation.Parser.ParseFrom((data.Skip(1)).ToArray());

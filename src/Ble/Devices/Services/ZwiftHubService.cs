@@ -29,16 +29,16 @@ namespace Ble.Devices.Services
         /// <summary>
         /// -1 for power and speed, 255 for cadence and 0xFFFF for heart rate mean "no reading yet".
         /// </summary>
-        public bool IsPowerValid => Power == -1 ? false : true;
+        public bool IsPowerValid => Power != -1;
 
-        public bool IsSpeedValid => Speed == -1 ? false : true;
+        public bool IsSpeedValid => Speed != -1;
 
-        public bool IsCadenceValid => Cadence == 255 ? false : true;
+        public bool IsCadenceValid => Cadence != 255;
 
         public ushort HeartRate { get; private set; }
         public ushort Energy => 0xFFFF;
         public ushort RRInterval => 0xFFFF;
-        public bool IsHeartRateValid => HeartRate == 0xFFFF ? false : true;
+        public bool IsHeartRateValid => HeartRate != 0xFFFF;
         public bool IsEnergyValid => false;
         public bool IsRRIntervalValid => false;
         public bool IsCadenceSupported => true;
@@ -100,7 +100,7 @@ namespace Ble.Devices.Services
                 Cadence = (byte)riderData.Cadence;
                 HeartRate = (ushort)riderData.HR;
                 // Speed arrives in hundredths of km/h and is kept in m/s, so 3420 becomes 9.5.
-                Speed = (float)riderData.SpeedX100 / 100f / 3.6f;
+                Speed = riderData.SpeedX100 / 100f / 3.6f;
                 FireMeasurementChangedEvent(typeof(IPowerService));
                 FireMeasurementChangedEvent(typeof(ICadenceService));
                 FireMeasurementChangedEvent(typeof(IHeartRateService));

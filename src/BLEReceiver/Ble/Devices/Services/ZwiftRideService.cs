@@ -479,7 +479,7 @@ namespace BLEReceiver.Ble.Devices.Services
                 while (!_token.IsCancellationRequested)
                 {
                     if (!_token.IsCancellationRequested)
-                        await SetHapticFeedback(((short)(int)_currentHapticValue), HapticPan.Both);
+                        await SetHapticFeedback((short)_currentHapticValue, HapticPan.Both);
 
                     // When cancellation happens during the wait, Task.Delay throws
                     // TaskCanceledException, and that ends the Task.Run task.
