@@ -65,9 +65,6 @@ namespace Ble.Devices
 
         public BLEBaseService()
         {
-            // Reads the abstract ServiceUuid during construction, before the derived constructor
-            // has run, so any override must not depend on derived-class field state.
-            _=ServiceUuid;
             _supportedChars = new ConcurrentDictionary<string, CharacteristicAccessor>();
             _presentChars = new ConcurrentDictionary<string, CharacteristicAccessor>();
             CharsConfigured = false;

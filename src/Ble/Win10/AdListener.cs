@@ -58,9 +58,7 @@ namespace Ble.Win10
                 });
             }
 
-            var result = await tcs.Task;
-
-            return result;
+            return await tcs.Task;
         }
 
         // Enumerate all ads received within period of time

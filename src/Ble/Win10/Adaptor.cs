@@ -87,7 +87,7 @@ namespace Ble.Win10
                 // and the collected devices are still returned.
                 await Task.Delay(timeout_ms, cts.Token);
             }
-            catch (TaskCanceledException _)
+            catch (TaskCanceledException)
             {
 
             }
@@ -123,15 +123,14 @@ namespace Ble.Win10
         /// </summary>
         public async Task<IEnumerable<ServiceInfo>> EnumerateServices(BasicDeviceInfo deviceInfo)
         {
-            var wi = deviceInfo as BasicDeviceInfo;
-            if (wi == null)
+            if (deviceInfo == null)
             {
                 throw new TypeAccessException("Expected Ble.Win10.DeviceInfo");
             }
 
             // Null means the id no longer resolves to a device; callers get null, not an empty
             // list.
-            var device = await BluetoothLEDevice.FromIdAsync(wi.WindowsId);
+            var device = await BluetoothLEDevice.FromIdAsync(deviceInfo.WindowsId);
             if (device == null)
             {
                 return null;

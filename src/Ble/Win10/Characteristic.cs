@@ -52,7 +52,7 @@ namespace Ble.Win10
       try
       {
         // Only a thrown exception makes this return false.
-        var status = await _gattCharacteristic.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithoutResponse);
+        await _gattCharacteristic.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithoutResponse);
         return true;
       }
       catch (Exception e)
@@ -69,7 +69,7 @@ namespace Ble.Win10
 
       try
       {
-        var status = await _gattCharacteristic.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithResponse);
+        await _gattCharacteristic.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithResponse);
         return true;
       }
       catch (Exception e)

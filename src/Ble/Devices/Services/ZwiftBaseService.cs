@@ -192,14 +192,12 @@ namespace Ble.Devices.Services
                 }
                 else if (data.Length == 72)
                 {
-                    byte[] secondHalfMsg = data;
-
                     // need to introduce public key format for conversion of buffer
                     var concatMessage = new byte[1 + data.Length - 8];
                     // Restores the 0x04 uncompressed-point prefix that was stripped on the wire,
                     // giving 1 + 64 = 65 bytes.
                     concatMessage[0] = 0x04;
-                    System.Array.Copy(secondHalfMsg, 8, concatMessage, 1, data.Length - 8);
+                    System.Array.Copy(data, 8, concatMessage, 1, data.Length - 8);
                     if (!BLEReceiver.Crypto.BLECryptoWrapper.SetRemotePublicKeyMaterial(cryptoContextId, concatMessage, concatMessage.Length))
                     {
                         BLEReceiver.Log.Error("Error setting remote public key");
