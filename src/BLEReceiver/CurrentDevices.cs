@@ -120,21 +120,21 @@ namespace BLEReceiver
         {
             // The set makes sure a device listed under several interfaces gets the action only
             // once.
-            var p = new HashSet<BLEBaseDevice>();
+            var devices = new HashSet<BLEBaseDevice>();
             lock (_currentDevices)
             {
                 foreach (var t in _currentDevices.Keys)
                 {
                     foreach (var ds in _currentDevices[t])
                     {
-                        p.Add(ds.Device);
+                        devices.Add(ds.Device);
                     }
                 }
             }
 
             // The action runs after the lock is released, so it may call Add or Remove without
             // deadlocking or changing a list while it is being enumerated.
-            foreach (var device in p)
+            foreach (var device in devices)
             {
                 action(device);
             }

@@ -311,22 +311,22 @@ namespace Ble.Devices
         /// Returns true if the filter changed. Returns false for an interface with no filter entry,
         /// or for a type already in the list.
         /// </summary>
-        internal static bool AddDeviceTypeFilter(Type interfaceType,SensorDeviceType preference)
+        internal static bool AddDeviceTypeFilter(Type interfaceType,SensorDeviceType deviceType)
         {
             //only if valid type and not already in list
-            if((_deviceFilter.ContainsKey(interfaceType)) && (!_deviceFilter[interfaceType].Contains(preference)))
+            if((_deviceFilter.ContainsKey(interfaceType)) && (!_deviceFilter[interfaceType].Contains(deviceType)))
             {
                 
                 // The value 0 means "no filter" and clears the list. Because the Contains check
                 // runs first, passing 0 always clears the list, since 0 is never stored in it.
-                if(0==preference)
+                if(0==deviceType)
                 {
                     //no filters
                     _deviceFilter[interfaceType].Clear();
                 }
                 else
                 {
-                    _deviceFilter[interfaceType].Add(preference);
+                    _deviceFilter[interfaceType].Add(deviceType);
                 }
                 return true;
             }
@@ -335,9 +335,9 @@ namespace Ble.Devices
         /// <summary>
         /// True only when the interface has a filter entry and that entry lists the given type.
         /// </summary>
-        internal static bool IsDeviceTypeFiltered(Type interfaceType, SensorDeviceType preference)
+        internal static bool IsDeviceTypeFiltered(Type interfaceType, SensorDeviceType deviceType)
         {
-            return _deviceFilter.ContainsKey(interfaceType) && _deviceFilter[interfaceType].Contains(preference);
+            return _deviceFilter.ContainsKey(interfaceType) && _deviceFilter[interfaceType].Contains(deviceType);
         }
         
     }

@@ -39,8 +39,8 @@ namespace Ble.Win10
                 var id = a.Id.Substring(a.Id.Length - "xx:xx:xx:xx:xx:xx".Length);
                 // Dropping the colons leaves 12 hex digits, which fit in the low 48 bits of the
                 // ulong.
-                var bytes = ulong.Parse(string.Join("", id.Split(':')), System.Globalization.NumberStyles.HexNumber);
-                var device = new BasicDeviceInfo(a.Name, bytes, a.Id);
+                var address = ulong.Parse(string.Join("", id.Split(':')), System.Globalization.NumberStyles.HexNumber);
+                var device = new BasicDeviceInfo(a.Name, address, a.Id);
 
                 foreach (var p in a.Properties)
                 {

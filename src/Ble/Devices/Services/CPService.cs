@@ -106,19 +106,19 @@ namespace Ble.Devices.Services
         public override async Task Start(CancellationToken cancel)
         {
             // check for speed and cadence support
-            byte[] cscsFeaturesArr = await Read(CYCLING_POWER_FEATURE_CHAR_UUID);
+            byte[] cpsFeaturesArr = await Read(CYCLING_POWER_FEATURE_CHAR_UUID);
             // A one-byte features value fills only the low eight flags; two or more bytes give the
             // full 16-bit set.
-            if (cscsFeaturesArr != null && cscsFeaturesArr.Length > 0)
+            if (cpsFeaturesArr != null && cpsFeaturesArr.Length > 0)
             {
-                if (cscsFeaturesArr.Length >= 2)
+                if (cpsFeaturesArr.Length >= 2)
                 {
-                    SupportedFeatures = (CPSFeatures)(ConvertDataToUshort(cscsFeaturesArr, 0));
+                    SupportedFeatures = (CPSFeatures)ConvertDataToUshort(cpsFeaturesArr, 0);
 
                 }
                 else
                 {
-                    SupportedFeatures = (CPSFeatures)cscsFeaturesArr[0];
+                    SupportedFeatures = (CPSFeatures)cpsFeaturesArr[0];
                 }
 
 

@@ -302,9 +302,9 @@ namespace Ble.Devices.Services
                 await WriteWithResp(FITNESS_MACHINE_CONTROL_POINT_CHAR_UUID, new byte[1] { (byte)Operations.RequestControl });
                 await WriteWithResp(FITNESS_MACHINE_CONTROL_POINT_CHAR_UUID, new byte[1] { (byte)Operations.Start });
             }
-            catch (Exception f)
+            catch (Exception e)
             {
-                BLEReceiver.Log.Error("FTMService unable to send initialization commands to the control point: " + f.Message);
+                BLEReceiver.Log.Error("FTMService unable to send initialization commands to the control point: " + e.Message);
             }
 
             await base.Start(cancel);
@@ -613,9 +613,9 @@ namespace Ble.Devices.Services
                     BLEReceiver.Log.Verbose($"FTMS Sending simulation message {gradient / 100f}% Crr {crr} CW {cw}");
                     await SendCommand(commandArray);
                 }
-                catch (Exception s)
+                catch (Exception e)
                 {
-                    BLEReceiver.Log.Error("FTMS Error sending indoor bike simulation: " + BitConverter.ToString(commandArray) + " : " + s.Message);
+                    BLEReceiver.Log.Error("FTMS Error sending indoor bike simulation: " + BitConverter.ToString(commandArray) + " : " + e.Message);
                 }
             }
         }
@@ -706,9 +706,9 @@ namespace Ble.Devices.Services
                     BLEReceiver.Log.Verbose($"FTMS Sending target inclination command {gradient / 10f}%");
                     await SendCommand(commandArray);
                 }
-                catch (Exception h)
+                catch (Exception e)
                 {
-                    BLEReceiver.Log.Error("FTMS Error sending target inclination command: " + BitConverter.ToString(commandArray) + " : " + h.Message);
+                    BLEReceiver.Log.Error("FTMS Error sending target inclination command: " + BitConverter.ToString(commandArray) + " : " + e.Message);
                 }
             }
         }
@@ -743,9 +743,9 @@ namespace Ble.Devices.Services
                     }
                 }
             }
-            catch (Exception f)
+            catch (Exception e)
             {
-                BLEReceiver.Log.Error("FTMService unable to send command to the control point: " + f.Message);
+                BLEReceiver.Log.Error("FTMService unable to send command to the control point: " + e.Message);
             }
 
 
