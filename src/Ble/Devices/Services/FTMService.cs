@@ -155,9 +155,9 @@ namespace Ble.Devices.Services
 
         private long LastCommandTime = 0;
 
-        private System.Timers.Timer? _zeroCadenceTimer = null;
-        private System.Timers.Timer? _zeroSpeedTimer = null;
-        private System.Timers.Timer? _zeroPowerTimer = null;
+        private System.Timers.Timer _zeroCadenceTimer = null;
+        private System.Timers.Timer _zeroSpeedTimer = null;
+        private System.Timers.Timer _zeroPowerTimer = null;
 
         private int _writeErrorCount = 0;
 
@@ -246,7 +246,7 @@ namespace Ble.Devices.Services
 
             // The features are read before base.Start, so the Is*Supported properties are set
             // before notifications begin arriving.
-            byte[]? data = await Read(FITNESS_MACHINE_FEATURE_CHAR_UUID);
+            byte[] data = await Read(FITNESS_MACHINE_FEATURE_CHAR_UUID);
 
             IsTreadMill = IsCharacteristicPresent(FITNESS_MACHINE_TREADMILL_DATA_CHAR_UUID);
             IsIndoorBike = IsCharacteristicPresent(FITNESS_MACHINE_INDOOR_BIKE_DATA_CHAR_UUID);

@@ -29,7 +29,7 @@ namespace Ble.Devices.Services
         {
             public ZwiftClickKeyPad()
             {
-                /// Zwift Click has 12(-) and 13(+) keys
+                // Zwift Click has 12(-) and 13(+) keys
                 AddKey(13, "ZC_Right_Shift", false);
                 AddKey(12, "ZC_Left_Shift", false);
             }
