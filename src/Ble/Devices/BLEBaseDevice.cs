@@ -105,8 +105,7 @@ namespace Ble.Devices
                 else if (success && this.CommonSession != null)
                 {
                     // Monitoring session is critical to assess connection via dynamic transport mode            
-                    var session = this.CommonSession;
-                    session.SessionStatusChanged += SessionStatusChanged;
+                    this.CommonSession.SessionStatusChanged += SessionStatusChanged;
                 }
 
             }

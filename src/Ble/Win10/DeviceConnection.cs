@@ -67,7 +67,7 @@ namespace Ble.Win10
             get
             {
                 // False before Connect has succeeded, since there is no device yet.
-                return _device != null ? _device.ConnectionStatus == BluetoothConnectionStatus.Connected : false;
+                return _device != null && _device.ConnectionStatus == BluetoothConnectionStatus.Connected;
             }
         }
         public override byte[] GapAddr
