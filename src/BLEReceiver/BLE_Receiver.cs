@@ -909,15 +909,14 @@ namespace BLEReceiver
                     {
                         Log.Information("Device " + adInfo.Name + ":" + adInfo.FormattedAddress + " is not the expected address " + AdvertisedInfo.FormatAddress(_expectedDevices[dev.DeviceType])+ ". Dismissing");
                     }
-                    // Releases the per-type lock after a connection attempt or an address
-                    // mismatch, so the next advertisement of this type can be tried.
-                    _deviceSearchLocked[dev.DeviceType] = false;
                 }
                 else
                 {
                     Log.Information($"Device {adInfo.Name} of type {dev.DeviceType} is not in the list of expected devices. Dismissing");
-                    _deviceSearchLocked[dev.DeviceType] = false;
                 }
+                // Releases the per-type lock after a connection attempt, an address mismatch or an
+                // unexpected type, so the next advertisement of this type can be tried.
+                _deviceSearchLocked[dev.DeviceType] = false;
             }
         }
 
